@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace MIBENIX.Vehicle
+{
+	///
+	/// Stock paint colour.
+	///
+	public class FactoryPaint : MonoBehaviour
+	{
+	}
+}
