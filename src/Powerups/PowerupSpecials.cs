@@ -314,7 +314,7 @@ namespace MIBENIX.Powerups
             float halfWidth = 8f;
             if (circuit != null && circuit.Main != null)
             {
-                var pos = circuit.Locate(me.transform.position);
+                var pos = circuit.Locate(me.transform.position, TrackPosition.None);
                 if (pos.valid) halfWidth = circuit.routes[pos.route].HalfWidth(pos.index);
             }
 

@@ -199,7 +199,7 @@ namespace MIBENIX.Powerups
             if (_boost != null)
             {
                 if (e.disabledNos) _boost.Suppressed = true;
-                if (e.boost || e.infiniteNos) _boost.Add(BoostSource.Item, 1f, e.remaining, instant: true);
+                if (e.boost || e.infiniteNos) _boost.Add(BoostSource.Item, 1f, e.remaining, ignoreStackCap: true);
                 else if (def.instantNitrous > 0f) _boost.Add(BoostSource.Item, 0.8f, def.instantNitrous / 100f * 2f);
             }
 

@@ -144,7 +144,7 @@ namespace MIBENIX.Powerups
             if (_car != null && slingshot)
             {
                 _car.Body.AddForce(_car.transform.forward * 9f, ForceMode.VelocityChange);
-                _boost?.Add(BoostSource.Item, 1f, 1.3f, instant: true);
+                _boost?.Add(BoostSource.Item, 1f, 1.3f, ignoreStackCap: true);
                 PowerupFx.Snap(_car.transform.position + _car.transform.forward * 3f + Vector3.up);
                 ChaseCamera.For(_car)?.AddShake(0.45f);
                 _car.GetComponent<VehicleAudio>()?.PlayOneShot(

@@ -31,7 +31,7 @@ namespace MIBENIX.Race
 
         public static RaceManager Instance { get; private set; }
 
-        public RacePhase Phase { get; private set; } = RacePhase.Idle;
+        public RacePhase Phase { get; private set; } = RacePhase.PreRace;
         public float RaceTime { get; private set; }
         public RacerProgress Player { get; private set; }
         // The human in front.

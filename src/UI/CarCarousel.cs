@@ -105,7 +105,7 @@ namespace MIBENIX.UI
         /// <summary>dir is -1/+1 for a deliberate one-step move: when the move
         /// wraps round the ends, the scroll is shifted a whole loop so it still
         /// travels one step that way rather than back across every item.</summary>
-        public void Set(int i, bool user, int dir = 0)
+        public void Set(int i, bool user, int dir = 0, bool animate = true)
         {
             if (_plates.Count == 0) return;
             int prev = _index;
@@ -120,6 +120,7 @@ namespace MIBENIX.UI
             // onChanged fires only for user-driven picks, so a programmatic Set does not echo back
             // to listeners.
             if (user) onChanged?.Invoke(_index);
+            if (!animate) Layout(true);
         }
 
         public void SetText(int i, string title, string sub)

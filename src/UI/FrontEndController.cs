@@ -246,7 +246,7 @@ namespace MIBENIX.UI
         {
             var c = new Vector2(0.5f, 0.5f);
             var box = Ink.Panel(rt, name, c, new Vector2(0, 0.5f), pos, new Vector2(width, 36), fill,
-                false, keylineAlpha: 3f, shadow: 4);
+                false, border: 3f, shadow: 4);
             Ink.Text(box.root, "T", text, Ink.Body, 21, Ink.Black, TextAnchor.MiddleCenter, c, c,
                 Vector2.zero, new Vector2(width, 36));
         }
@@ -326,7 +326,7 @@ namespace MIBENIX.UI
                 bool real = i < tracks.Length;
                 var box = Ink.Panel(root, "Card" + i, bl, bl, new Vector2(x, y), new Vector2(cellW, 72),
                     real ? MIBENIX.UI.Ink.Paper : new Color(0.12f, 0.13f, 0.16f, 0.95f),
-                    false, keylineAlpha: 4f, shadow: 5, facets: true);
+                    false, border: 4f, shadow: 5, halftone: true);
                 // Cards lean one way and then the other along the row; ~1.2 degrees reads
                 // deliberate rather than like the layout is falling over.
                 box.root.localRotation = Quaternion.Euler(0f, 0f, ((i + row) % 2 == 0) ? -1.2f : 1.2f);
@@ -397,7 +397,7 @@ namespace MIBENIX.UI
             _carName = Ink.Text(rowsRt, "CarName", "MIBENIX 2.5T", Ink.Headline, 64, Ink.Black,
                 TextAnchor.MiddleLeft, L, L, new Vector2(30, 206), new Vector2(600, 72));
             var tag = Ink.Panel(rowsRt, "TagBox", L, L, new Vector2(30, 150), new Vector2(540, 34),
-                MIBENIX.UI.Ink.Hazard, keylineAlpha: 3f, shadow: 4);
+                MIBENIX.UI.Ink.Hazard, border: 3f, shadow: 4);
             _carTagline = Ink.Text(tag.root, "CarTag", "", Ink.Body, 21, Ink.Black,
                 TextAnchor.MiddleLeft, L, L, new Vector2(12, 0), new Vector2(520, 34));
             _carDesc = Ink.Text(rowsRt, "CarDesc", "", Ink.Body, 21, Ink.Steel,
@@ -1022,7 +1022,7 @@ namespace MIBENIX.UI
                 side.ready.color = side.isReady ? Ink.Black : Ink.Paper;
                 // The carousel is snapped without animation, to follow changes made from trim
                 // cycling or other paths.
-                side.carousel.Set(EntryOf(prefab), animate: false);
+                side.carousel.Set(EntryOf(prefab), false, animate: false);
             }
             UpdatePhoneCard();
         }
@@ -1266,7 +1266,7 @@ namespace MIBENIX.UI
                 L, L, new Vector2(30, 220), new Vector2(420, 86));
             // A stamp, not a label.
             var sub = Ink.Panel(r, "SubBox", L, L, new Vector2(30, 162), new Vector2(340, 34), MIBENIX.UI.Ink.Hazard,
-                keylineAlpha: 3f, shadow: 4);
+                border: 3f, shadow: 4);
             _cardSubtitle = Ink.Text(sub.root, "TrackSubtitle", "", Ink.Body, 21, Ink.Black,
                 TextAnchor.MiddleCenter, c, c, Vector2.zero, new Vector2(340, 34));
 
@@ -1368,7 +1368,7 @@ namespace MIBENIX.UI
 
             if (p == Panel.CarSelect)
             {
-                _carousel?.Set(EntryOf(_carIndex), animate: false);
+                _carousel?.Set(EntryOf(_carIndex), false, animate: false);
                 ApplyCar(); ApplyPaint();
             }
             if (p == Panel.Settings) RefreshSettings();

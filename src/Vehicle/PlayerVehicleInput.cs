@@ -10,7 +10,7 @@ namespace MIBENIX.Vehicle
     /// Reads a driver from the keyboard, the gamepads and the phone-input relay, in a
     /// fixed order, once per frame. Reads nothing while the game is paused.
     ///
-    /// AnyPlayer reads the keyboard (WASD and arrows), every gamepad and phone 1.
+    /// Any reads the keyboard (WASD and arrows), every gamepad and phone 1.
     /// <see cref="ControlScheme.Phone1"/> and <see cref="ControlScheme.Phone2"/>
     /// drive from the relay alone.
     /// </summary>
@@ -18,7 +18,7 @@ namespace MIBENIX.Vehicle
     {
         [Header("Device")]
         [Tooltip("Which device drives this car. Any = keyboard, every gamepad and phone 1.")]
-        public ControlScheme scheme = ControlScheme.AnyPlayer;
+        public ControlScheme scheme = ControlScheme.Any;
 
         [Header("Feel")]
         [Tooltip("Seconds for digital (keyboard) steering to reach full lock.")]
@@ -79,12 +79,12 @@ namespace MIBENIX.Vehicle
 
         void BuildActions()
         {
-            bool keys   = scheme == ControlScheme.AnyPlayer || scheme == ControlScheme.Keyboard || scheme == ControlScheme.KeyboardLeft;
-            bool arrows = scheme == ControlScheme.AnyPlayer || scheme == ControlScheme.Keyboard || scheme == ControlScheme.KeyboardRight;
-            bool pad  = scheme == ControlScheme.AnyPlayer || scheme == ControlScheme.Gamepad1 || scheme == ControlScheme.Gamepad2;
-            // AnyPlayer listens to phone slot 0 as well as local devices; keyboard and gamepad
+            bool keys   = scheme == ControlScheme.Any || scheme == ControlScheme.Keyboard || scheme == ControlScheme.KeyboardLeft;
+            bool arrows = scheme == ControlScheme.Any || scheme == ControlScheme.Keyboard || scheme == ControlScheme.KeyboardRight;
+            bool pad  = scheme == ControlScheme.Any || scheme == ControlScheme.Gamepad1 || scheme == ControlScheme.Gamepad2;
+            // Any listens to phone slot 0 as well as local devices; keyboard and gamepad
             // schemes get -1 and read no relay.
-            _phoneSlot = scheme == ControlScheme.Phone1 || scheme == ControlScheme.AnyPlayer ? 0 : scheme == ControlScheme.Phone2 ? 1 : -1;
+            _phoneSlot = scheme == ControlScheme.Phone1 || scheme == ControlScheme.Any ? 0 : scheme == ControlScheme.Phone2 ? 1 : -1;
 
             _map = new InputActionMap("Driving");
             InputAction A(string n, InputActionType t) => _map.AddAction(n, t);
@@ -130,7 +130,7 @@ namespace MIBENIX.Vehicle
                 _brake.AddBinding("<Keyboard>/downArrow");
                 _steer.AddCompositeBinding("1DAxis").With("Negative", "<Keyboard>/leftArrow").With("Positive", "<Keyboard>/rightArrow");
                 _airPitch.AddCompositeBinding("1DAxis").With("Negative", "<Keyboard>/downArrow").With("Positive", "<Keyboard>/upArrow");
-                // Only the right-hand half gets button bindings here; AnyPlayer and Keyboard take
+                // Only the right-hand half gets button bindings here; Any and Keyboard take
                 // their buttons from the WASD block instead.
                 if (scheme == ControlScheme.KeyboardRight)
                 {
