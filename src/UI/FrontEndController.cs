@@ -3,6 +3,7 @@ using System.Linq;
 using MIBENIX.AudioSystems;
 using MIBENIX.Core;
 using MIBENIX.Net;
+using MIBENIX.Race;
 using MIBENIX.Vehicle;
 using UnityEngine;
 using UnityEngine.UI;

@@ -133,18 +133,13 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> s_Registered = new Dictionary<string, Object>();
         static readonly Dictionary<string, Object> s_Loaded = new Dictionary<string, Object>();
 
-        /// <summary>The folder Load reads from: $UNITY_RESOURCES, else src/Resources found above the working or program folder.</summary>
+        /// <summary>The folder Load reads from: $UNITY_RESOURCES, else Resources beside the program (the game's build copies it there).</summary>
         public static string Root
         {
             get
             {
                 var env = Environment.GetEnvironmentVariable("UNITY_RESOURCES");
-                if (!string.IsNullOrEmpty(env)) return env;
-                foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-                    for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
-                        if (Directory.Exists(System.IO.Path.Combine(d.FullName, "src", "Resources")))
-                            return System.IO.Path.Combine(d.FullName, "src", "Resources");
-                return null;
+                return string.IsNullOrEmpty(env) ? System.IO.Path.Combine(AppContext.BaseDirectory, "Resources") : env;
             }
         }
 

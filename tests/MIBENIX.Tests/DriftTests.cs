@@ -1,0 +1,173 @@
+using System.Collections.Generic;
+using MIBENIX.Core;
+using MIBENIX.UI;
+using MIBENIX.Vehicle;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace MIBENIX.Tests
+{
+    public class DriftTests
+    {
+        readonly ScriptedVehicleInput _input = new ScriptedVehicleInput();
+        DriftSession _session;
+
+        public DriftTests()
+        {
+            Engine.Reset();
+            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+            ground.center = new Vector3(0f, -0.5f, 0f);
+            ground.size = new Vector3(2000f, 1f, 2000f);
+        }
+
+        /// <summary>A plain rear-driven car: a chassis box holding the four wheel anchors, on the default config.</summary>
+        static GameObject BuildCar(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<Rigidbody>();
+            var chassis = go.AddComponent<BoxCollider>();
+            chassis.center = new Vector3(0f, 0.68f, 0f);
+            chassis.size = new Vector3(1.8f, 0.8f, 4.2f);
+            var car = go.AddComponent<ArcadeVehicleController>();
+            car.config = ScriptableObject.CreateInstance<VehicleConfig>();
+            car.config.displayName = name;
+            car.config.driveLayout = DriveLayout.RearWheel;
+            car.ConfigureWheelLayout();
+            // Awake ran before the config was set (a prefab's runs on Instantiate, with it).
+            car.ApplyConfigToBody();
+            return go;
+        }
+
+        ArcadeVehicleController Spawn(GameObject prefab)
+        {
+            var car = Object.Instantiate(prefab).GetComponent<ArcadeVehicleController>();
+            car.Input = _input;
+            return car;
+        }
+
+        ArcadeVehicleController Start(params string[] cars)
+        {
+            var prefabs = new List<GameObject>();
+            foreach (var name in cars) prefabs.Add(Engine.CreatePrefab(() => BuildCar(name)));
+            var car = Spawn(prefabs[0]);
+            _session = new GameObject("Drift").AddComponent<DriftSession>();
+            _session.Begin(car, prefabs, 0, Spawn);
+            // Up to speed, settled on its wheels, before any drift.
+            _input.throttle = 1f;
+            Engine.Run(2f);
+            return car;
+        }
+
+        void Drift(float steer, float seconds)
+        {
+            _input.handbrake = true;
+            _input.steer = steer;
+            Engine.Run(seconds);
+            _input.handbrake = false;
+            _input.steer = 0f;
+        }
+
+        [Fact]
+        public void AChainBuildsWhileDriftingAndIsBankedWhenNoDriftFollows()
+        {
+            Start("HERO");
+            Drift(1f, 1f);
+            Assert.True(_session.Chaining);
+            Assert.Equal(1, _session.Multiplier);
+            float chain = _session.Chain;
+            Assert.True(chain > 0f);
+
+            // Within the grace the chain stays open and earns nothing.
+            Engine.Run(_session.linkGrace - 0.2f);
+            Assert.True(_session.Chaining);
+            Assert.Equal(chain, _session.Chain);
+
+            Engine.Run(0.4f);
+            Assert.False(_session.Chaining);
+            Assert.Equal(chain, _session.LastBanked);
+            Assert.Equal(chain, _session.Total);
+            Assert.Equal(chain, _session.Best);
+            Assert.False(_session.LastWasCrash);
+            Assert.InRange(Time.time - _session.BankedAt, 0f, 0.25f);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ADriftWithinTheGraceLinksAndRaisesTheMultiplierAndBestKeepsTheLargestChain()
+        {
+            Start("HERO");
+            Drift(1f, 1f);
+            Engine.Run(0.3f);
+            Drift(-1f, 1f);
+            Assert.True(_session.Chaining);
+            Assert.Equal(2, _session.Multiplier);
+            float linked = _session.Chain;
+            Engine.Run(_session.linkGrace + 0.2f);
+            Assert.Equal(linked, _session.Total);
+
+            // A short lone drift opens a new chain at x1; the total adds it, the best stays.
+            Drift(1f, 0.4f);
+            Assert.Equal(1, _session.Multiplier);
+            float lone = _session.Chain;
+            Engine.Run(_session.linkGrace + 0.2f);
+            Assert.True(lone > 0f && lone < linked);
+            Assert.Equal(linked + lone, _session.Total, 3);
+            Assert.Equal(linked, _session.Best);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void AWallHitMidChainLosesTheChain()
+        {
+            var car = Start("HERO");
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.center = new Vector3(0f, 1f, car.transform.position.z + 12f);
+            wall.size = new Vector3(200f, 3f, 1f);
+
+            Drift(1f, 1f);
+            Assert.False(_session.Chaining);
+            Assert.True(_session.LastWasCrash);
+            Assert.InRange(Time.time - _session.BankedAt, 0f, 1f);
+            Engine.Run(_session.linkGrace + 0.2f);
+            Assert.Equal(0f, _session.Total);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void QAndEChangeTheCarInPlace()
+        {
+            var first = Start("ALPHA", "BRAVO");
+            Vector3 at = first.transform.position;
+
+            // Q from the first car wraps to the last.
+            Keyboard.current.Set("q", true);
+            Engine.Frame();
+            Keyboard.current.Set("q", false);
+            var second = _session.Car;
+            Assert.Equal("BRAVO", _session.CarName);
+            Assert.Equal(Time.time, _session.CarChangedAt);
+            Assert.True(first == null);
+            Assert.True(Vector3.Distance(at, second.transform.position) < 1f);
+            Assert.True(second.Body.linearVelocity.magnitude > 12f);
+
+            Keyboard.current.Set("e", true);
+            Engine.Frame();
+            Keyboard.current.Set("e", false);
+            Assert.Equal("ALPHA", _session.CarName);
+            Assert.True(second == null);
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ResetPutsTheCarBackWhereTheSessionBegan()
+        {
+            var car = Start("HERO");
+            Assert.True(car.transform.position.z > 10f);
+            _input.reset = true;
+            Engine.Frame();
+            Assert.True(Vector3.Distance(Vector3.zero, car.transform.position) < 0.5f);
+            Assert.Equal(Vector3.zero, car.Body.linearVelocity);
+        }
+    }
+}
