@@ -124,6 +124,8 @@ namespace MIBENIX.Core
             PlayerCount = 1;
             P1Controls = ControlScheme.Any;
             P2Controls = ControlScheme.KeyboardRight;
+            P2PaintColor = new Color(0.58f, 0.055f, 0.06f);
+            P2VehicleAssetName = "MIBENIX_R";
         }
 
         /// <summary>Free-roam "Drive the Track" mode.</summary>

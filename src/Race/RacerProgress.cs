@@ -350,7 +350,7 @@ namespace MIBENIX.Race
             _respawnCooldown = 1.2f;
             // Timers are cleared so conditions measured before the teleport cannot trigger a
             // second respawn right after it.
-            _stuckTimer = _upsideTimer = _lostTimer = _wrongWayTimer = 0f;
+            _stuckTimer = _upsideTimer = _lostTimer = _wrongWayTimer = _noProgressTimer = 0f;
 
             // Respawn target: after a missed gate, in front of that gate; otherwise
             // the last reliable position. A car that fell from a crossing route is
@@ -457,6 +457,7 @@ namespace MIBENIX.Race
             // Located from scratch, because the spawn point can be on a different route than
             // before.
             Where = Circuit.Locate(spawnPos, TrackPosition.None);
+            _progressMark = Where.mainDistance;
 
             // Skipping the gap skips the gates on it too: credit them, or
             // missed-checkpoint detection would expect a gate the car has passed.

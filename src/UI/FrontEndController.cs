@@ -1354,7 +1354,7 @@ namespace MIBENIX.UI
             for (int i = 0; i < _active.Count; i++)
             {
                 int captured = i;
-                _active[i].onHover = () => { _index = captured; Refresh(); };
+                _active[i].onHover = () => { _index = RowsFirst ? _settings.Count + captured : captured; Refresh(); };
             }
             for (int i = 0; i < _rows.Count; i++)
             {

@@ -606,6 +606,7 @@ namespace MIBENIX.Vehicle
             SpeedMs = vel.magnitude;
             ForwardSpeedMs = Vector3.Dot(vel, _fwd);
             LateralSpeed = Vector3.Dot(vel, _right);
+            foreach (var w in wheels) w.lateralSlip = LateralSpeed;
 
             // Slip: angle between heading and travel, measured on the ground
             // plane. Backwards travel outside a drift is measured against -forward.

@@ -104,6 +104,7 @@ namespace UnityEngine.SceneManagement
         internal static void Reset()
         {
             s_Loads.Clear();
+            sceneLoaded = null;
             s_Active = new Scene(++s_NextHandle, "");
         }
     }

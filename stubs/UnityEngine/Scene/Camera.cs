@@ -24,6 +24,7 @@ namespace UnityEngine
         }
 
         public float fieldOfView { get; set; } = 60f;
+        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool usePhysicalProperties { get; set; }
         public GateFitMode gateFit { get; set; } = GateFitMode.Horizontal;
         public Vector2 lensShift { get; set; }
