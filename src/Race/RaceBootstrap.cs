@@ -116,6 +116,8 @@ namespace MIBENIX.Race
         {
             var go = Instantiate(prefab, slot.position, slot.rotation);
             go.name = prefab.name;
+            // Skids and sparks are a racing car's, not the showroom model's.
+            go.AddComponent<DriftFx>();
             Paint(go, paint);
             return go.GetComponent<ArcadeVehicleController>();
         }
