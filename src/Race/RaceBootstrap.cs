@@ -145,6 +145,7 @@ namespace MIBENIX.Race
             var manager = PowerupManager.Instance;
             if (manager == null || QuickRaceConfig.FreeRoam) return null;
             var items = car.gameObject.AddComponent<PowerupSystem>();
+            car.gameObject.AddComponent<PowerupFlourish>();
             manager.Register(items);
             if (driver != null) items.SetAiHook(new PowerupSystem.RaceAI_Hook { WantsToUse = driver.WantsToUsePowerup });
             return items;
@@ -162,7 +163,10 @@ namespace MIBENIX.Race
                 if (cars.Count < 2) continue;
                 cam.rect = new Rect(i * 0.5f, 0f, 0.5f, 1f);
                 chase.fovScale = versusFovScale;
-                if (i > 0) cam.tag = "Untagged";
+                if (i == 0) continue;
+                cam.tag = "Untagged";
+                // One ear for the whole screen: the copy leaves the main camera's listener behind.
+                Destroy(cam.GetComponent<AudioListener>());
             }
         }
 

@@ -137,6 +137,8 @@ namespace MIBENIX.UI
                 else if (Time.time - _driftEndedAt > linkGrace) Bank();
             }
 
+            // The pause menu owns the keys while it is open, as R already respects.
+            if (PauseMenu.IsPaused) return;
             Keyboard kb = Keyboard.current;
             if (kb != null && kb.qKey.wasPressedThisFrame) ChangeCar(-1);
             else if (kb != null && kb.eKey.wasPressedThisFrame) ChangeCar(1);

@@ -98,9 +98,10 @@ namespace MIBENIX.UI
         private UnityEngine.UI.Image _qrImage;
         private Text _phoneUrl, _phoneStatus;
         /// <summary>
-        /// Holds the URL the current QR was drawn for. A null start forces the first draw.
+        /// Holds the URL the current QR was drawn for. An empty start forces the first draw, a
+        /// null URL (no network) included.
         /// </summary>
-        private string _qrFor;      // re-draw the QR only when the URL changes
+        private string _qrFor = "";      // re-draw the QR only when the URL changes
 
         // versus
         // Each versus player picks their own car, trim and paint.

@@ -124,6 +124,15 @@ namespace UnityPlayer
             bootstrap.carPrefabs = new List<GameObject>(Placeholders.Cars);
             bootstrap.difficulties = new List<DifficultyProfile>(Placeholders.Difficulties);
             if (entry != TrackCatalog.DriftPark) Powerups(route);
+            else
+            {
+                // The park's one barrier: a plain wall along the outside of the start straight.
+                var wall = new GameObject("Barrier") { layer = LayerMask.NameToLayer("Barrier"), isStatic = true };
+                wall.transform.SetPositionAndRotation(start - right * (layout.half + 3f), Quaternion.LookRotation(forward, Vector3.up));
+                var box = wall.AddComponent<BoxCollider>();
+                box.center = new Vector3(0f, 1f, 0f);
+                box.size = new Vector3(1f, 2f, 2f * layout.b);
+            }
 
             Camera(start - forward * 50f + Vector3.up * 14f, start);
         }

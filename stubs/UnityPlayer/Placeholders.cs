@@ -26,7 +26,8 @@ namespace UnityPlayer
         /// <summary>One profile per Difficulty, Rookie first.</summary>
         public static List<DifficultyProfile> Difficulties => _difficulties ??= BuildDifficulties();
         /// <summary>One definition per PowerupKind.</summary>
-        public static List<PowerupDefinition> Powerups => _powerups ??= BuildPowerups();
+        public static List<PowerupDefinition> Powerups
+            => _powerups != null && _powerups[0].worldModel != null ? _powerups : _powerups = BuildPowerups();
 
         // ---------------------------------------------------------------- cars
 
@@ -195,6 +196,8 @@ namespace UnityPlayer
                 d.weight = weight;
                 d.weightWhenBehind = behind;
                 d.weightWhenLeading = leading;
+                // Missing art: a blank model for the flourish to pop.
+                d.worldModel = Engine.CreatePrefab(() => new GameObject(d.name + "_Model"));
                 list.Add(d);
                 return d;
             }

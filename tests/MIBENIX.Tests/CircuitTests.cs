@@ -13,7 +13,8 @@ namespace MIBENIX.Tests
         {
             var circuit = TestCircuit.Ring(radius: 50f, nodes: 60, gates: 4);
             Assert.Equal(4, circuit.CheckpointCount);
-            Assert.Equal(2f * Mathf.PI * 50f, circuit.TotalLength, 1);
+            // The loop of 60 chords round the circle.
+            Assert.Equal(60 * 2f * 50f * Mathf.Sin(Mathf.PI / 60f), circuit.TotalLength, 2);
             Assert.Equal(60, circuit.RacingLineCount);
             Assert.Equal(0, circuit.GetCheckpoint(4).index);
             Assert.Equal(3, circuit.GetCheckpoint(-1).index);

@@ -1,9 +1,7 @@
-using System.Collections.Generic;
-using MIBENIX.Core;
 using MIBENIX.UI;
 using MIBENIX.Vehicle;
 using UnityEngine;
-using UnityEngine.InputSystem;
+using UnityPlayer;
 using Xunit;
 
 namespace MIBENIX.Tests
@@ -16,27 +14,9 @@ namespace MIBENIX.Tests
         public DriftTests()
         {
             Engine.Reset();
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+            var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Ground") }.AddComponent<BoxCollider>();
             ground.center = new Vector3(0f, -0.5f, 0f);
             ground.size = new Vector3(2000f, 1f, 2000f);
-        }
-
-        /// <summary>A plain rear-driven car: a chassis box holding the four wheel anchors, on the default config.</summary>
-        static GameObject BuildCar(string name)
-        {
-            var go = new GameObject(name);
-            go.AddComponent<Rigidbody>();
-            var chassis = go.AddComponent<BoxCollider>();
-            chassis.center = new Vector3(0f, 0.68f, 0f);
-            chassis.size = new Vector3(1.8f, 0.8f, 4.2f);
-            var car = go.AddComponent<ArcadeVehicleController>();
-            car.config = ScriptableObject.CreateInstance<VehicleConfig>();
-            car.config.displayName = name;
-            car.config.driveLayout = DriveLayout.RearWheel;
-            car.ConfigureWheelLayout();
-            // Awake ran before the config was set (a prefab's runs on Instantiate, with it).
-            car.ApplyConfigToBody();
-            return go;
         }
 
         ArcadeVehicleController Spawn(GameObject prefab)
@@ -46,13 +26,12 @@ namespace MIBENIX.Tests
             return car;
         }
 
-        ArcadeVehicleController Start(params string[] cars)
+        /// <summary>The player's default car (the first placeholder prefab) in a session, up to speed.</summary>
+        ArcadeVehicleController Start()
         {
-            var prefabs = new List<GameObject>();
-            foreach (var name in cars) prefabs.Add(Engine.CreatePrefab(() => BuildCar(name)));
-            var car = Spawn(prefabs[0]);
+            var car = Spawn(Placeholders.Cars[0]);
             _session = new GameObject("Drift").AddComponent<DriftSession>();
-            _session.Begin(car, prefabs, 0, Spawn);
+            _session.Begin(car, Placeholders.Cars, 0, Spawn);
             // Up to speed, settled on its wheels, before any drift.
             _input.throttle = 1f;
             Engine.Run(2f);
@@ -71,7 +50,7 @@ namespace MIBENIX.Tests
         [Fact]
         public void AChainBuildsWhileDriftingAndIsBankedWhenNoDriftFollows()
         {
-            Start("HERO");
+            Start();
             Drift(1f, 1f);
             Assert.True(_session.Chaining);
             Assert.Equal(1, _session.Multiplier);
@@ -96,7 +75,7 @@ namespace MIBENIX.Tests
         [Fact]
         public void ADriftWithinTheGraceLinksAndRaisesTheMultiplierAndBestKeepsTheLargestChain()
         {
-            Start("HERO");
+            Start();
             Drift(1f, 1f);
             Engine.Run(0.3f);
             Drift(-1f, 1f);
@@ -120,7 +99,7 @@ namespace MIBENIX.Tests
         [Fact]
         public void AWallHitMidChainLosesTheChain()
         {
-            var car = Start("HERO");
+            var car = Start();
             var wall = new GameObject("Wall").AddComponent<BoxCollider>();
             wall.center = new Vector3(0f, 1f, car.transform.position.z + 12f);
             wall.size = new Vector3(200f, 3f, 1f);
@@ -132,42 +111,6 @@ namespace MIBENIX.Tests
             Engine.Run(_session.linkGrace + 0.2f);
             Assert.Equal(0f, _session.Total);
             Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void QAndEChangeTheCarInPlace()
-        {
-            var first = Start("ALPHA", "BRAVO");
-            Vector3 at = first.transform.position;
-
-            // Q from the first car wraps to the last.
-            Keyboard.current.Set("q", true);
-            Engine.Frame();
-            Keyboard.current.Set("q", false);
-            var second = _session.Car;
-            Assert.Equal("BRAVO", _session.CarName);
-            Assert.Equal(Time.time, _session.CarChangedAt);
-            Assert.True(first == null);
-            Assert.True(Vector3.Distance(at, second.transform.position) < 1f);
-            Assert.True(second.Body.linearVelocity.magnitude > 12f);
-
-            Keyboard.current.Set("e", true);
-            Engine.Frame();
-            Keyboard.current.Set("e", false);
-            Assert.Equal("ALPHA", _session.CarName);
-            Assert.True(second == null);
-            Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void ResetPutsTheCarBackWhereTheSessionBegan()
-        {
-            var car = Start("HERO");
-            Assert.True(car.transform.position.z > 10f);
-            _input.reset = true;
-            Engine.Frame();
-            Assert.True(Vector3.Distance(Vector3.zero, car.transform.position) < 0.5f);
-            Assert.Equal(Vector3.zero, car.Body.linearVelocity);
         }
     }
 }

@@ -8,7 +8,12 @@ namespace MIBENIX.Tests
 {
     public class RaceTests
     {
-        public RaceTests() => Engine.Reset();
+        public RaceTests()
+        {
+            Engine.Reset();
+            // A load that an earlier test left half done would hold this countdown too.
+            RaceManager.HoldCountdown = false;
+        }
 
         static RacerProgress Racer(string name, bool player, int start, Vector3 at)
         {

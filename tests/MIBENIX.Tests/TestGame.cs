@@ -15,6 +15,7 @@ namespace MIBENIX.Tests
             Engine.Reset();
             PlayerPrefs.DeleteAll();
             QuickRaceConfig.ResetToDefaults();
+            MIBENIX.Race.RaceManager.HoldCountdown = false;
             PlaceholderScenes.Register();
             Engine.Boot(scene, typeof(QuickRaceConfig).Assembly);
             Engine.Frame();
@@ -27,6 +28,16 @@ namespace MIBENIX.Tests
             Engine.Frame();
             foreach (var k in keys) Keyboard.current.Set(k, false);
             Engine.Frame();
+        }
+
+        /// <summary>A port nothing listens on, for a phone server of the test's own.</summary>
+        public static int FreePort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public static List<string> Screen() => ScreenReader.Lines();

@@ -32,7 +32,8 @@ namespace UnityEngine
             time = unscaledTime = unscaledDeltaTime = s_DeltaTime = fixedTime = s_LevelLoadTime = 0f;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
-            frameCount = 0;
+            // frameCount goes on, as Unity's never repeats a frame in one process: the game's
+            // statics that hold a frame number (OptionsMenu.ClosedFrame) outlive a reset.
             inFixedTimeStep = false;
         }
     }
