@@ -7,9 +7,6 @@ namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 
     public class BaseEventData
@@ -19,21 +16,13 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-
-        public InputButton button { get; set; }
-        public int clickCount { get; set; }
-        public Vector2 position { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     /// <summary>
-    /// Not drawn: the pointer goes where <see cref="Hover"/> and <see cref="Click"/> put it. Enter and exit go to every object
-    /// of the hovered hierarchy that the pointer enters or leaves; down, up and click go to the nearest object, from the target
-    /// up through its parents, that has an enabled handler.
+    /// Not drawn: the pointer goes where <see cref="Hover"/> and <see cref="Click"/> put it. Enter goes to every object
+    /// of the hovered hierarchy that the pointer enters; a click goes to the nearest object, from the target up through its
+    /// parents, that has an enabled handler.
     /// </summary>
     public class EventSystem : MonoBehaviour
     {
@@ -52,37 +41,28 @@ namespace UnityEngine.EventSystems
         {
             var es = current;
             if (es == null) return false;
-            es.MoveTo(target, es.Data(target));
+            es.MoveTo(target, new PointerEventData(es));
             return target != null && target.activeInHierarchy && Nearest<IPointerEnterHandler>(target) != null;
         }
 
-        /// <summary>Not Unity's: a left click on <paramref name="target"/>: hover, down, up, click. True when a click handler got it.</summary>
+        /// <summary>Not Unity's: a left click on <paramref name="target"/>, after hovering it. True when a click handler got it.</summary>
         public static bool Click(GameObject target)
         {
             var es = current;
             if (es == null || target == null || !target.activeInHierarchy) return false;
-            es.MoveTo(target, es.Data(target));
-            var data = es.Data(target);
-            data.clickCount = 1;
-            var down = Nearest<IPointerDownHandler>(target);
+            var data = new PointerEventData(es);
+            es.MoveTo(target, data);
             var click = Nearest<IPointerClickHandler>(target);
-            data.pointerPress = down ?? click;
-            if (down != null) Execute<IPointerDownHandler>(down, h => h.OnPointerDown(data));
-            if (data.pointerPress != null && data.pointerPress.activeInHierarchy) Execute<IPointerUpHandler>(data.pointerPress, h => h.OnPointerUp(data));
             return click != null && click.activeInHierarchy && Execute<IPointerClickHandler>(click, h => h.OnPointerClick(data)) > 0;
         }
-
-        PointerEventData Data(GameObject target) => new PointerEventData(this) { button = PointerEventData.InputButton.Left, pointerEnter = target };
 
         void MoveTo(GameObject target, PointerEventData data)
         {
             var chain = new List<GameObject>();
             if (target != null && target.activeInHierarchy)
                 for (var t = target.transform; t != null; t = t.parent) chain.Add(t.gameObject);
-            var left = m_Hovered.Where(g => g != null && !chain.Contains(g)).ToList();
             var entered = chain.Where(g => !m_Hovered.Contains(g)).ToList();
             m_Hovered = chain;
-            foreach (var g in left) Execute<IPointerExitHandler>(g, h => h.OnPointerExit(data));
             foreach (var g in entered) Execute<IPointerEnterHandler>(g, h => h.OnPointerEnter(data));
         }
 
