@@ -269,31 +269,31 @@ namespace UnityPlayer
             repulsor.effectStrength = 14f;
 
             var jam = Def(PowerupKind.TrafficJam, "TRAFFIC JAM", "Civilian cars in front of the racers ahead.",
-                new Color(1f, 0.8f, 0f), 0, true, 0.7f, 1.4f, 0.3f);
+                new Color(1f, 0.4f, 0.7f), 0, true, 0.7f, 1.4f, 0.3f);
             jam.duration = 0f;
             jam.effectRadius = 35f;
             jam.spawnCount = 5;
 
             var gravity = Def(PowerupKind.LowGravity, "LOW GRAVITY", "Everything weighs less for a while.",
-                new Color(0.62f, 0.4f, 1f), 1, false, 0.6f, 1f, 1f);
+                new Color(0.2f, 0.3f, 1f), 1, false, 0.6f, 1f, 1f);
             gravity.duration = 8f;
             gravity.effectStrength = 0.45f;
 
             var works = Def(PowerupKind.RoadWorks, "ROAD WORKS", "Cones and barriers dropped behind you.",
-                new Color(1f, 0.5f, 0f), 3, false, 0.8f, 0.6f, 1.3f);
+                new Color(0.7f, 1f, 0.2f), 3, false, 0.8f, 0.6f, 1.3f);
             works.duration = 0f;
             works.spawnCount = 5;
             works.hazardDropBack = 9f;
             works.hazardLifetime = 20f;
 
             var tow = Def(PowerupKind.TowCable, "TOW CABLE", "Hook the car ahead and get pulled past it.",
-                new Color(0.95f, 0.7f, 0.3f), 2, true, 0.8f, 1.5f, 0.3f);
+                new Color(0.1f, 0.6f, 0.55f), 2, true, 0.8f, 1.5f, 0.3f);
             tow.duration = 0f;
             tow.effectRadius = 90f;
             tow.effectStrength = 18f;
 
             var weather = Def(PowerupKind.BadWeather, "BAD WEATHER", "A storm for everybody.",
-                new Color(0.5f, 0.6f, 0.7f), 0, true, 0.6f, 1.1f, 0.8f);
+                new Color(0.3f, 0.3f, 0.35f), 0, true, 0.6f, 1.1f, 0.8f);
             weather.duration = 10f;
 
             list.Sort((a, b) => a.kind.CompareTo(b.kind));

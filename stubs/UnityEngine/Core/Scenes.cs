@@ -1,7 +1,6 @@
 // Stand-in for Unity's engine (UnityEngine.SceneManagement): scenes built from the stand-in player's placeholders. Written from the game's calls; not Unity's code.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
@@ -16,14 +15,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => m_Name;
         public int handle => m_Handle;
-        public int buildIndex => SceneManager.BuildIndex(m_Name);
-        public bool isLoaded => m_Handle != 0;
-        public bool IsValid() => m_Handle != 0;
-        public GameObject[] GetRootGameObjects()
-        {
-            var self = this;
-            return Engine.LiveObjects().Where(g => g.transform.parent == null && g.m_Scene == self).ToArray();
-        }
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;

@@ -67,9 +67,7 @@ namespace UnityEngine.InputSystem.Controls
 
         internal ButtonControl(InputDevice device, InputControl parent, string name) : base(device, parent, name) { }
 
-        public bool isPressed => m_Value >= PressPoint;
         public bool wasPressedThisFrame => m_Value >= PressPoint && m_Previous < PressPoint;
-        public bool wasReleasedThisFrame => m_Value < PressPoint && m_Previous >= PressPoint;
 
         internal override void SetPending(float value)
         {

@@ -104,15 +104,6 @@ namespace UnityEngine
             return index;
         }
 
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            return AddKey(key);
-        }
-
-        public void RemoveKey(int index) => m_Keys.RemoveAt(index);
-        public void ClearKeys() => m_Keys.Clear();
-
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
             => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
 

@@ -59,18 +59,6 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Cbrt(value);
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float phi = Range(0f, 2f * Mathf.PI);
-                float r = (float)Math.Sqrt(value);
-                return new Vector2(r * (float)Math.Cos(phi), r * (float)Math.Sin(phi));
-            }
-        }
-
         public static Quaternion rotation
         {
             get
@@ -80,7 +68,5 @@ namespace UnityEngine
                 return new Quaternion(a * (float)Math.Sin(u2), a * (float)Math.Cos(u2), b * (float)Math.Sin(u3), b * (float)Math.Cos(u3));
             }
         }
-
-        public static Quaternion rotationUniform => rotation;
     }
 }

@@ -96,9 +96,6 @@ namespace UnityEngine
             else s_Ignored.Remove(Key(collider1, collider2));
         }
 
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-            => !(collider1 is null) && !(collider2 is null) && s_Ignored.Contains(Key(collider1, collider2));
-
         // ---------------------------------------------------------------- queries
         /// <summary>Registered colliders are those on active objects (OnEnable/OnDisable keep the list).</summary>
         static bool Accepts(Collider c, int layerMask, QueryTriggerInteraction q)

@@ -80,10 +80,8 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string value) => Slot(m_Tags, tag).text = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => Find(m_Tags, tag)?.text ?? defaultValue;
     }
 
     /// <summary>Per-renderer property overrides: keeps the values set on it.</summary>
@@ -92,7 +90,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, float> m_Floats = new Dictionary<string, float>();
         internal readonly Dictionary<string, Color> m_Colors = new Dictionary<string, Color>();
 
-        public bool isEmpty => m_Floats.Count == 0 && m_Colors.Count == 0;
         public void Clear() { m_Floats.Clear(); m_Colors.Clear(); }
         public void SetFloat(string name, float value) => m_Floats[name] = value;
         public float GetFloat(string name) => m_Floats.TryGetValue(name, out var v) ? v : 0f;

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = Copy(value); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = Copy(value); }
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = Copy(value); }
-        public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
 
         public void SetTriangles(List<int> triangles, int submesh) => m_Triangles = triangles.ToArray();

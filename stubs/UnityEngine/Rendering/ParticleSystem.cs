@@ -49,9 +49,6 @@ namespace UnityEngine
         public TrailModule trails => new TrailModule(this);
 
         public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Playing && m_Emitting;
-        /// <summary>The particles from Emit that are still alive.</summary>
-        public int particleCount => m_Particles.Count;
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -279,10 +276,7 @@ namespace UnityEngine
 
             public ParticleSystemCurveMode mode => m_Mode;
             public float constant => m_Max;
-            public float constantMin => m_Min;
-            public float constantMax => m_Max;
             public AnimationCurve curve => m_Curve;
-            public float curveMultiplier => m_Multiplier;
 
             /// <summary>A value for a new particle: the constant, a random one between the two, or the curve at time t (0..1).</summary>
             internal float Sample(System.Random random, float t) => m_Mode switch
@@ -296,19 +290,17 @@ namespace UnityEngine
         [Serializable]
         public struct MinMaxGradient
         {
-            Color m_Min, m_Max;
+            Color m_Max;
             Gradient m_Gradient;
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; m_Max = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; m_Min = min; m_Max = max; }
+            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; m_Max = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; m_Gradient = gradient; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
 
             public ParticleSystemGradientMode mode { get; set; }
             public Color color => m_Max;
-            public Color colorMin => m_Min;
-            public Color colorMax => m_Max;
             public Gradient gradient => m_Gradient;
         }
     }

@@ -72,7 +72,6 @@ namespace UnityEngine
             if (index < 0 || index >= m_Positions.Length) { Debug.LogError("LineRenderer.SetPosition index out of bounds!"); return; }
             m_Positions[index] = position;
         }
-        public Vector3 GetPosition(int index) => index >= 0 && index < m_Positions.Length ? m_Positions[index] : Vector3.zero;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;

@@ -34,15 +34,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Reads from frame offsetSamples on, wrapping around to the start past the end.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_Data.Length == 0 || offsetSamples < 0) return false;
-            int start = (offsetSamples % samples) * channels, n = Math.Min(data.Length, m_Data.Length);
-            for (int i = 0; i < n; i++) data[i] = m_Data[(start + i) % m_Data.Length];
-            return true;
-        }
-
         /// <summary>Reads a RIFF WAVE file (PCM 8/16/24/32-bit or IEEE float 32/64-bit); null when it is not one.</summary>
         internal static AudioClip LoadWav(string filePath)
         {

@@ -62,18 +62,11 @@ namespace UnityEngine
             if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height.");
             Array.Copy(colors, m_Pixels, m_Pixels.Length);
         }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
 
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length < m_Pixels.Length) throw new ArgumentException("Array size must be at least width*height.");
             for (int i = 0; i < m_Pixels.Length; i++) m_Pixels[i] = colors[i];
-        }
-        public Color32[] GetPixels32()
-        {
-            var result = new Color32[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = m_Pixels[i];
-            return result;
         }
 
         public void Apply() { }
