@@ -104,7 +104,7 @@ namespace MIBENIX.Race
         private void Update()
         {
             // Esc routes to the pause menu, in and out; the options screen keeps it while open.
-            if (_pause != null && Keyboard.current.escapeKey.wasPressedThisFrame
+            if (_pause != null && Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame
                 && !OptionsMenu.IsOpen && OptionsMenu.ClosedFrame != Time.frameCount)
                 _pause.Toggle();
         }
@@ -124,7 +124,8 @@ namespace MIBENIX.Race
 
         private RacerProgress Progress(ArcadeVehicleController car, string racerName, bool player, int start)
         {
-            var progress = car.GetComponent<RacerProgress>() ?? car.gameObject.AddComponent<RacerProgress>();
+            var progress = car.GetComponent<RacerProgress>();
+            if (progress == null) progress = car.gameObject.AddComponent<RacerProgress>();
             progress.racerName = racerName;
             progress.isPlayer = player;
             progress.startPosition = start;
@@ -158,7 +159,8 @@ namespace MIBENIX.Race
             for (int i = 0; i < cars.Count; i++)
             {
                 var cam = i == 0 ? main : Instantiate(main.gameObject).GetComponent<Camera>();
-                var chase = cam.GetComponent<ChaseCamera>() ?? cam.gameObject.AddComponent<ChaseCamera>();
+                var chase = cam.GetComponent<ChaseCamera>();
+                if (chase == null) chase = cam.gameObject.AddComponent<ChaseCamera>();
                 chase.SetTarget(cars[i]);
                 if (cars.Count < 2) continue;
                 cam.rect = new Rect(i * 0.5f, 0f, 0.5f, 1f);

@@ -173,15 +173,15 @@ namespace MIBENIX.UI
             var kb = Keyboard.current;
             var gp = Gamepad.current;
             bool Pressed(ButtonControl key, ButtonControl alt, ButtonControl pad)
-                => key.wasPressedThisFrame || (alt != null && alt.wasPressedThisFrame) || (pad != null && pad.wasPressedThisFrame);
+                => (key != null && key.wasPressedThisFrame) || (alt != null && alt.wasPressedThisFrame) || (pad != null && pad.wasPressedThisFrame);
             int count = _rows.Count + 1;
-            if (Pressed(kb.upArrowKey, kb.wKey, gp?.dpad.up)) { _index = Wrap(_index - 1, count); Refresh(); }
-            if (Pressed(kb.downArrowKey, kb.sKey, gp?.dpad.down)) { _index = Wrap(_index + 1, count); Refresh(); }
-            int dir = Pressed(kb.leftArrowKey, kb.aKey, gp?.dpad.left) ? -1 : Pressed(kb.rightArrowKey, kb.dKey, gp?.dpad.right) ? 1 : 0;
-            bool confirm = Pressed(kb.enterKey, kb.spaceKey, gp?.buttonSouth);
+            if (Pressed(kb?.upArrowKey, kb?.wKey, gp?.dpad.up)) { _index = Wrap(_index - 1, count); Refresh(); }
+            if (Pressed(kb?.downArrowKey, kb?.sKey, gp?.dpad.down)) { _index = Wrap(_index + 1, count); Refresh(); }
+            int dir = Pressed(kb?.leftArrowKey, kb?.aKey, gp?.dpad.left) ? -1 : Pressed(kb?.rightArrowKey, kb?.dKey, gp?.dpad.right) ? 1 : 0;
+            bool confirm = Pressed(kb?.enterKey, kb?.spaceKey, gp?.buttonSouth);
             if (_index < _rows.Count && dir != 0) _rows[_index].Step(dir);
             else if (confirm) { if (_index < _rows.Count) _rows[_index].Step(1); else ResetAll(); }
-            if (Pressed(kb.escapeKey, null, gp?.buttonEast)) Close();
+            if (Pressed(kb?.escapeKey, null, gp?.buttonEast)) Close();
         }
     }
 }

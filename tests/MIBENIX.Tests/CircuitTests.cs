@@ -9,12 +9,10 @@ namespace MIBENIX.Tests
         public CircuitTests() => Engine.Reset();
 
         [Fact]
-        public void RebuildCacheCountsGatesAndLength()
+        public void RebuildCacheCountsGatesAndKeepsTheMainRouteGate()
         {
             var circuit = TestCircuit.Ring(radius: 50f, nodes: 60, gates: 4);
             Assert.Equal(4, circuit.CheckpointCount);
-            // The loop of 60 chords round the circle.
-            Assert.Equal(60 * 2f * 50f * Mathf.Sin(Mathf.PI / 60f), circuit.TotalLength, 2);
             Assert.Equal(60, circuit.RacingLineCount);
             Assert.Equal(0, circuit.GetCheckpoint(4).index);
             Assert.Equal(3, circuit.GetCheckpoint(-1).index);

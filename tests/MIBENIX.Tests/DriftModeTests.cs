@@ -82,6 +82,15 @@ namespace MIBENIX.Tests
             Assert.True(TestGame.Shows("+" + Points(chain)));
             Assert.True(TestGame.Shows("TOTAL   " + Points(chain)));
             Assert.True(TestGame.Shows("BEST CHAIN   " + Points(chain)));
+
+            // A short lone drift opens a new chain at x1; the total adds it, the best stays.
+            Hold(0.4f, "space", "d");
+            Assert.Equal(1, s.Multiplier);
+            Engine.Run(s.linkGrace + 0.5f);
+            float lone = s.LastBanked;
+            Assert.True(lone > 0f && lone < chain);
+            Assert.Equal(chain + lone, s.Total, 3);
+            Assert.True(TestGame.Shows("BEST CHAIN   " + Points(chain)));
             Assert.Empty(Engine.Errors);
         }
 

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using MIBENIX.Core;
 using MIBENIX.Net;
 using MIBENIX.UI;
@@ -210,27 +208,6 @@ namespace MIBENIX.Tests
             Assert.True(TestGame.Shows("QUICK RACE!"));
             Assert.Equal(1, UnityEngine.Object.FindObjectsByType<Transform>().Count(t => t.name == "PreviewHolder"));
             Assert.Empty(Engine.Errors);
-        }
-
-        [Fact]
-        public void NoNetworkShowsOnThePhoneCard()
-        {
-            // A player started with its port taken: the server does not start and has no address
-            // (the static Url is cleared, as in a fresh process, since an earlier test set it).
-            var taken = new TcpListener(IPAddress.Any, 0);
-            taken.Start();
-            try
-            {
-                PhoneControllerServer.Stop();
-                typeof(PhoneControllerServer).GetProperty("Url").GetSetMethod(true).Invoke(null, new object[] { null });
-                Environment.SetEnvironmentVariable("MIBENIX_PHONE_PORT", ((IPEndPoint)taken.LocalEndpoint).Port.ToString());
-                TestGame.Start();
-                Press("downArrow");
-                Press("enter");
-                Assert.True(TestGame.Shows("NO NETWORK"));
-                Assert.True(TestGame.Shows("UNAVAILABLE"));
-            }
-            finally { taken.Stop(); }
         }
 
         [Fact]

@@ -124,15 +124,17 @@ namespace MIBENIX.Tests
         }
 
         [Fact]
-        public void ABusyPortIsTheStatus()
+        public void ABusyPortShowsOnThePhoneCard()
         {
             var squatter = new TcpListener(IPAddress.Any, _port);
             squatter.Start();
             try
             {
                 BootGame();
+                TestGame.Press("downArrow");
+                TestGame.Press("enter");   // VS MODE
                 Assert.False(PhoneControllerServer.Running);
-                Assert.Contains(_port.ToString(), PhoneControllerServer.Status);
+                Assert.True(TestGame.Shows("PORT " + _port + " UNAVAILABLE"));
             }
             finally { squatter.Stop(); }
         }

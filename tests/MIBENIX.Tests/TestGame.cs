@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
 using MIBENIX.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -10,6 +12,18 @@ namespace MIBENIX.Tests
     /// <summary>Starts the game as the stand-in player does, from a clean engine and clean settings.</summary>
     static class TestGame
     {
+        /// <summary>
+        /// The tests' PlayerPrefs live in a file of their own, whatever the environment holds, so a
+        /// test run never touches the settings the player saved.
+        /// </summary>
+        [ModuleInitializer]
+        internal static void OwnPlayerPrefs()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "mibenix-tests-" + System.Environment.ProcessId + ".json");
+            System.Environment.SetEnvironmentVariable("PLAYERPREFS_PATH", path);
+            System.AppDomain.CurrentDomain.ProcessExit += (_, _) => File.Delete(path);
+        }
+
         public static void Start(string scene = "MainMenu")
         {
             Engine.Reset();

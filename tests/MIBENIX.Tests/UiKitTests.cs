@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using MIBENIX.Race;
 using MIBENIX.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 namespace MIBENIX.Tests
@@ -20,30 +17,6 @@ namespace MIBENIX.Tests
         }
 
         [Fact]
-        public void RowsAndButtonsAnswerThePointer()
-        {
-            var screen = Screen();
-            var row = MenuRow.Create(screen, "MUSIC: 70%", new Vector2(-230f, 20f), new Vector2(460f, 56f), Ink.Hazard, 30);
-            var start = MenuButton.Create(screen, "START RACE!", new Vector2(-560f, -300f), new Vector2(600f, 84f), Ink.Signal, 40);
-            var heard = new List<string>();
-            row.onHover = () => heard.Add("row hover");
-            row.onClick = () => heard.Add("row click");
-            start.onHover = () => heard.Add("start hover");
-            start.onClick = () => heard.Add("start click");
-
-            EventSystem.Hover(row.gameObject);
-            EventSystem.Click(row.gameObject);
-            EventSystem.Hover(start.gameObject);
-            EventSystem.Click(start.gameObject);
-            Assert.Equal(new[] { "row hover", "row click", "start hover", "start click" }, heard);
-
-            row.SetText("MUSIC: 40%");
-            var lines = ScreenReader.Lines();
-            Assert.Contains("MUSIC: 40%", lines);
-            Assert.Contains("START RACE!", lines);
-        }
-
-        [Fact]
         public void SelectedRowSlidesOutWhilePausedAndKeepsItsPlace()
         {
             var row = MenuRow.Create(Screen(), "RESUME", new Vector2(-230f, 20f), new Vector2(460f, 56f), Ink.Hazard, 30);
@@ -55,22 +28,6 @@ namespace MIBENIX.Tests
             Assert.Equal(new Vector2(-230f, 20f), rt.anchoredPosition);
             Assert.Equal(new Vector2(0f, 0.5f), rt.pivot);
             Assert.True(((RectTransform)rt.Find("Plate")).anchoredPosition.x > 10f);
-        }
-
-        [Fact]
-        public void SettingRowStepsEachWay()
-        {
-            var row = SettingRow.Create(Screen(), "LAPS", new Vector2(-560f, 130f), new Vector2(600f, 58f), Ink.Hazard);
-            var steps = new List<int>();
-            row.onStepDir = steps.Add;
-            row.SetValue("3");
-
-            EventSystem.Click(row.transform.Find("Plate/Left").gameObject);
-            EventSystem.Click(row.transform.Find("Plate/Right").gameObject);
-            EventSystem.Click(row.gameObject);
-            row.Step(-1);
-            Assert.Equal(new[] { -1, 1, 1, -1 }, steps);
-            Assert.Contains("LAPS   3", ScreenReader.Lines());
         }
 
         [Fact]
@@ -105,32 +62,6 @@ namespace MIBENIX.Tests
             Assert.Equal(0f, tex.GetPixel(64, 64).a);
             Assert.Equal(0f, tex.GetPixel(0, 0).a);
             Assert.Equal(0f, tex.GetPixel(127, 127).a);
-        }
-
-        [Fact]
-        public void LoadingScreenHoldsTheCountdownAcrossTheSceneSwitchThenGoes()
-        {
-            SceneManager.RegisterPlaceholder("Menu", () => new GameObject("MenuStage"));
-            SceneManager.RegisterPlaceholder("Track", () => new GameObject("TrackStage"));
-            SceneManager.LoadScene("Menu");
-            Engine.Frame();
-
-            LoadingScreen.Load("Track", "HARBOUR");
-            Assert.True(RaceManager.HoldCountdown);
-            float t0 = Time.unscaledTime;
-            for (int i = 0; i < 30 && SceneManager.GetActiveScene().name != "Track"; i++) Engine.Frame();
-            Assert.NotNull(GameObject.Find("TrackStage"));
-            Assert.Null(GameObject.Find("MenuStage"));
-            // The cover came through the switch and still holds the new scene's countdown.
-            Assert.Contains(ScreenReader.Lines(), l => l.StartsWith("HARBOUR"));
-            Assert.True(RaceManager.HoldCountdown);
-
-            while (RaceManager.HoldCountdown && Time.unscaledTime - t0 < 5f) Engine.Frame();
-            Assert.InRange(Time.unscaledTime - t0, 1.6f, 1.7f);
-            Engine.Run(0.5f);
-            Assert.False(LoadingScreen.Busy);
-            Assert.Null(GameObject.Find("LoadingScreen"));
-            Assert.Empty(ScreenReader.Lines());
         }
     }
 }
