@@ -13,7 +13,8 @@ namespace MIBENIX.Race
     /// <summary>
     /// Sits in every track scene and sets the race up from <see cref="QuickRaceConfig"/> when the
     /// scene loads: the humans' cars and inputs, the AI field on the grid, the cameras, the pause
-    /// menu, power-ups, and in free roam the drift session instead of a race.
+    /// menu, power-ups, the move to the results when the race completes, and in free roam the
+    /// drift session instead of a race.
     /// </summary>
     public class RaceBootstrap : MonoBehaviour
     {
@@ -98,6 +99,7 @@ namespace MIBENIX.Race
                 gameObject.AddComponent<DriftHud>();
                 return;
             }
+            race.OnRaceComplete += () => LoadingScreen.Load("Results", "RESULTS");
             race.BeginRace();
         }
 

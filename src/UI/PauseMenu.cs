@@ -145,7 +145,7 @@ namespace MIBENIX.UI
             LoadingScreen.Load("MainMenu", null, null);
         }
 
-        static string Suffix(int n)
+        internal static string Suffix(int n)
         {
             // 11, 12 and 13 take TH before the last-digit rule, so 111 reads 111TH and 121 reads
             // 121ST.

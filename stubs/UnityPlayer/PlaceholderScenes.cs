@@ -1,4 +1,4 @@
-// Stand-in for Unity's player: the blank placeholder scenes (MainMenu, one per TrackCatalog circuit, Drift) that the editor's scene files would hold.
+// Stand-in for Unity's player: the blank placeholder scenes (MainMenu, Results, one per TrackCatalog circuit, Drift) that the editor's scene files would hold.
 using System.Collections.Generic;
 using MIBENIX.AI;
 using MIBENIX.Core;
@@ -35,6 +35,7 @@ namespace UnityPlayer
         public static void Register()
         {
             SceneManager.RegisterPlaceholder("MainMenu", MainMenu);
+            SceneManager.RegisterPlaceholder("Results", Results);
             foreach (var t in TrackCatalog.Buildable)
             {
                 var entry = t;
@@ -53,10 +54,7 @@ namespace UnityPlayer
         {
             Camera(new Vector3(0f, 1.5f, -7f), new Vector3(0f, 0.6f, 0f));
             var anchor = new GameObject("CarAnchor");
-
-            var events = new GameObject("EventSystem");
-            events.AddComponent<EventSystem>();
-            events.AddComponent<InputSystemUIInputModule>();
+            Events();
 
             var front = new GameObject("FrontEnd").AddComponent<FrontEndController>();
             front.carAnchor = anchor.transform;
@@ -64,6 +62,13 @@ namespace UnityPlayer
             front.vehicleConfigs = new List<VehicleConfig>(Placeholders.Configs);
             foreach (var t in TrackCatalog.All)
                 front.trackOutlines.Add(new FrontEndController.TrackOutline { id = t.id, points = Outline(t) });
+        }
+
+        public static void Results()
+        {
+            Camera(new Vector3(0f, 1.5f, -7f), Vector3.zero);
+            Events();
+            new GameObject("Results").AddComponent<ResultsScreen>();
         }
 
         public static void Track(TrackCatalog.Entry entry)
@@ -165,6 +170,13 @@ namespace UnityPlayer
                     crate.AddComponent<PowerupPickup>();
                 }
             }
+        }
+
+        static void Events()
+        {
+            var events = new GameObject("EventSystem");
+            events.AddComponent<EventSystem>();
+            events.AddComponent<InputSystemUIInputModule>();
         }
 
         static void Camera(Vector3 at, Vector3 lookAt)

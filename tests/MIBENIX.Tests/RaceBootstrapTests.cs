@@ -192,7 +192,7 @@ namespace MIBENIX.Tests
         }
 
         [Fact]
-        public void TheGatesCountTheLapTheTelemetryShowsItAndTheFinishPublishesTheResults()
+        public void TheGatesCountTheLapTheTelemetryShowsItAndTheFinishEndsOnTheResults()
         {
             var race = Race(() =>
             {
@@ -226,6 +226,29 @@ namespace MIBENIX.Tests
             Assert.True(mine.finished);
             Assert.Equal(you.FinishTime, mine.totalTime);
             Assert.False(RaceResults.Versus);
+
+            // The results scene lists the field as it ended, unfinished racers as DNF; Enter goes on.
+            Until(() => SceneManager.GetActiveScene().name == "Results" && !LoadingScreen.Busy, 10f);
+            Assert.True(TestGame.Shows("CANDY"));
+            foreach (var e in RaceResults.Entries)
+                Assert.True(TestGame.Shows($"{e.position}{(e.position == 1 ? "ST" : "ND")}   {e.racerName}   " +
+                    (e.finished ? $"{(int)(e.totalTime / 60f)}:{e.totalTime % 60f:00.00}" : "DNF")));
+            Assert.True(TestGame.Shows("[ENTER] CONTINUE"));
+            TestGame.Press("enter");
+            Until(() => SceneManager.GetActiveScene().name == "MainMenu" && !LoadingScreen.Busy, 10f);
+            Assert.True(TestGame.Shows("QUICK RACE!"));
+            Assert.Empty(Engine.Errors);
+        }
+
+        [Fact]
+        public void ResultsOpenedWithNoRaceShowNoneAndEnterStillGoesOn()
+        {
+            RaceResults.Clear();
+            TestGame.Start("Results");
+            Assert.True(TestGame.Shows("NO RESULTS"));
+            Assert.DoesNotContain(TestGame.Screen(), l => l.Contains("BEST LAP"));
+            TestGame.Press("enter");
+            Until(() => SceneManager.GetActiveScene().name == "MainMenu" && !LoadingScreen.Busy, 10f);
             Assert.Empty(Engine.Errors);
         }
 
