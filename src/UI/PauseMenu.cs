@@ -91,9 +91,10 @@ namespace MIBENIX.UI
             _openedAt = Time.unscaledTime;
             _index = 0;
             Refresh();
+            _musicRow.SetText(MusicLabel());
 
             RacerProgress p = RaceManager.Instance != null ? RaceManager.Instance.Player : null;
-            string track = QuickRaceConfig.TrackName.ToUpperInvariant();
+            string track = Track.display.ToUpperInvariant();
             // Lap is clamped to the total so the strip never shows a lap past the last one.
             _info.text = p != null
                 ? $"{track}   ·   LAP {Mathf.Min(p.Lap, p.TotalLaps)}/{p.TotalLaps}   ·   {p.Position}{Suffix(p.Position)} PLACE"
@@ -135,9 +136,13 @@ namespace MIBENIX.UI
             // Resume comes first so the scene load runs with time and audio restored.
             Resume();
             QuickRaceConfig.IsRematch = true;
-            LoadingScreen.Load(QuickRaceConfig.TrackScene, QuickRaceConfig.TrackName,
-                TrackCatalog.Get(QuickRaceConfig.TrackId).subtitle);
+            LoadingScreen.Load(Track.scene, Track.display, Track.subtitle);
         }
+
+        /// <summary>The drift park in drift mode, which leaves the circuit chosen for quick races
+        /// alone; else that circuit.</summary>
+        static TrackCatalog.Entry Track => QuickRaceConfig.FreeRoam ? TrackCatalog.DriftPark
+            : TrackCatalog.Get(QuickRaceConfig.TrackId);
 
         void ToMenu()
         {
@@ -208,8 +213,8 @@ namespace MIBENIX.UI
             AddRow("RESUME", Resume);
             AddRow("RESTART", Restart);
             AddRow("NEXT SONG", () => MusicPlayer.Instance?.Skip());
-            // The label is regenerated after each volume cycle, so the row always shows the
-            // current level.
+            // The label is set again each time the menu opens (M steps the level outside it too)
+            // and after each volume cycle from this row.
             _musicRow = AddRow(MusicLabel(), () =>
             {
                 MusicPlayer.Instance?.CycleVolume();

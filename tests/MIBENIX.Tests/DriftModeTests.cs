@@ -153,13 +153,24 @@ namespace MIBENIX.Tests
         }
 
         [Fact]
-        public void EscOpensTheMenuAndMainMenuLeavesThePark()
+        public void EscOpensTheMenuRestartReloadsTheParkAndMainMenuLeavesIt()
         {
             Enter();
+            QuickRaceConfig.TrackId = "City";
             TestGame.Press("escape");
             Assert.True(TestGame.Shows("PAUSED"));
+            Assert.Contains("DRIFT", TestGame.Screen());   // the strip names the park
             Assert.Equal(0f, Time.timeScale);
             // The menu ignores a confirm in its first tenth of a second.
+            Engine.Run(0.2f);
+            TestGame.Press("downArrow");   // RESTART: the park again, the circuit still chosen
+            TestGame.Press("enter");
+            Engine.Run(2.2f);
+            Assert.Equal("Drift", SceneManager.GetActiveScene().name);
+            Assert.NotNull(DriftSession.Instance);
+            Assert.Equal("City", QuickRaceConfig.TrackId);
+
+            TestGame.Press("escape");
             Engine.Run(0.2f);
             TestGame.Press("upArrow");
             TestGame.Press("enter");

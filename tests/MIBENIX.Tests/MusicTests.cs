@@ -73,6 +73,13 @@ namespace MIBENIX.Tests
             TestGame.Press("enter");
             Assert.Equal(0.4f, MusicPlayer.UserVolume, 3);
             Assert.True(TestGame.Shows("MUSIC: 40%"));
+
+            // M steps it on during the race; the row shows the new level when the menu opens again.
+            TestGame.Press("escape");
+            TestGame.Press("m");
+            Assert.Equal(0f, MusicPlayer.UserVolume, 3);
+            TestGame.Press("escape");
+            Assert.True(TestGame.Shows("MUSIC: OFF"));
         }
     }
 }
