@@ -32,6 +32,13 @@ namespace UnityPlayer
             ["Drift"] = (70f, 70f, 40f, 12f),
         };
 
+        /// <summary>Per track: its atmosphere's particles, one of TrackAtmosphere's kinds.</summary>
+        static readonly Dictionary<string, string> Particles = new Dictionary<string, string>
+        {
+            ["Beach"] = "none", ["Ice"] = "snow", ["Fall"] = "leaves", ["Lava"] = "embers", ["City"] = "rain", ["Desert"] = "dust",
+            ["Jungle"] = "fireflies", ["Touge"] = "petals", ["Rainbow"] = "none", ["Candy"] = "sprinkles", ["Drift"] = "dust",
+        };
+
         public static void Register()
         {
             SceneManager.RegisterPlaceholder("MainMenu", MainMenu);
@@ -139,7 +146,51 @@ namespace UnityPlayer
                 box.size = new Vector3(1f, 2f, 2f * layout.b);
             }
 
+            Lighting(route);
+            new GameObject("Atmosphere").AddComponent<TrackAtmosphere>().particles = Particles[entry.id];
             Camera(start - forward * 50f + Vector3.up * 14f, start);
+        }
+
+        /// <summary>The sun, the track lighting with a mood per time of day, and street lamps along the road's outside edge.</summary>
+        static void Lighting(TrackRoute route)
+        {
+            var sun = new GameObject("Sun").AddComponent<Light>();
+            sun.type = LightType.Directional;
+            var lighting = new GameObject("Lighting").AddComponent<TrackLighting>();
+            lighting.sun = sun;
+            lighting.moods = new[]
+            {
+                new TrackLighting.Mood
+                {
+                    timeOfDay = TimeOfDay.Night, sunColour = new Color(0.45f, 0.55f, 0.85f), sunIntensity = 0.15f,
+                    sunAngles = new Vector3(25f, 200f, 0f), ambientIntensity = 0.35f, reflectionIntensity = 0.4f,
+                    fogColour = new Color(0.05f, 0.07f, 0.12f), fogDensity = 0.006f,
+                },
+                new TrackLighting.Mood
+                {
+                    timeOfDay = TimeOfDay.Dusk, sunColour = new Color(1f, 0.6f, 0.35f), sunIntensity = 0.7f,
+                    sunAngles = new Vector3(8f, 250f, 0f), ambientIntensity = 0.7f, reflectionIntensity = 0.8f,
+                    fogColour = new Color(0.75f, 0.5f, 0.4f), fogDensity = 0.004f, streetLightScale = 0.6f,
+                },
+                new TrackLighting.Mood
+                {
+                    timeOfDay = TimeOfDay.Day, sunColour = new Color(1f, 0.96f, 0.88f), sunIntensity = 1.2f,
+                    sunAngles = new Vector3(50f, 200f, 0f), fogColour = new Color(0.7f, 0.8f, 0.9f), fogDensity = 0.002f,
+                    streetLightsOn = false, headlightsOn = false,
+                },
+            };
+
+            var street = new GameObject("StreetLighting");
+            for (int i = 0; i < 6; i++)
+            {
+                int node = i * route.Count / 6;
+                var lamp = new GameObject("Lamp_" + i).AddComponent<Light>();
+                lamp.transform.SetParent(street.transform, false);
+                lamp.transform.position = route.Point(node) - route.Right(node) * (route.HalfWidth(node) + 2f) + Vector3.up * 7f;
+                lamp.color = new Color(1f, 0.8f, 0.55f);
+                lamp.intensity = 3f;
+                lamp.range = 20f;
+            }
         }
 
         /// <summary>The power-up manager with one definition per kind, and three rows of crates across the road.</summary>

@@ -107,7 +107,7 @@ namespace MIBENIX.Tests
         [Fact]
         public void ThePlayerDrivesWithTheKeysDriftsForBoostRespawnsAndCyclesTheCamera()
         {
-            var race = Race(() => { QuickRaceConfig.OpponentCount = 1; QuickRaceConfig.PowerupsEnabled = false; });
+            var race = Race(() => { QuickRaceConfig.TrackId = "Ice"; QuickRaceConfig.OpponentCount = 1; QuickRaceConfig.PowerupsEnabled = false; });
             var you = race.Player;
             var car = you.Car;
             var resets = new List<string>();
@@ -139,6 +139,21 @@ namespace MIBENIX.Tests
             Assert.False(car.IsDrifting);
             Assert.True(car.Boost.IsBoosting);
             Assert.Equal(BoostSource.Drift, car.Boost.LastSource);
+
+            // The night mood, and the track's snow round the camera until WEATHER is turned off; a storm stays.
+            var lighting = Object.FindAnyObjectByType<TrackLighting>();
+            Assert.Equal(TimeOfDay.Night, TrackLighting.CurrentTimeOfDay);
+            Assert.True(TrackLighting.HeadlightsOn);
+            Assert.Equal(lighting.moods.Single(m => m.timeOfDay == TimeOfDay.Night).sunIntensity, lighting.sun.intensity);
+            var snow = Object.FindAnyObjectByType<TrackAtmosphere>();
+            Assert.True(snow.GetComponentInChildren<ParticleSystem>().isPlaying);
+            Assert.True(Vector3.Distance(snow.transform.position, Camera.main.transform.position) < 2f * snow.ahead);
+            GameSettings.Weather = false;
+            GameSettings.ApplyAll();
+            MIBENIX.Powerups.GlobalChaos.Instance.StartWeather(5f, 0);
+            Engine.Frame();
+            Assert.Null(snow.GetComponentInChildren<ParticleSystem>());
+            Assert.Contains(Object.FindObjectsByType<ParticleSystem>(), p => p.name == "Snow" && p.transform.parent.name == "Storm_BLIZZARD");
 
             // Brake to a stop, then reverse.
             Release("w", "d");
