@@ -109,8 +109,10 @@ namespace MIBENIX.CameraRig
 
         /// <summary>
         /// The Contains check stops a camera from being listed twice when it is re-enabled.
+        /// SetTarget (re)subscribes to the target's landing and collision events, which OnDisable
+        /// dropped, and also covers a target assigned in the Inspector.
         /// </summary>
-        void OnEnable()  { if (!_all.Contains(this)) _all.Add(this); }
+        void OnEnable()  { if (!_all.Contains(this)) _all.Add(this); SetTarget(target); }
 
         public CameraMode Mode { get; private set; }
 
@@ -227,6 +229,8 @@ namespace MIBENIX.CameraRig
 
             // ---- acceleration lag ---------------------------------------------
 
+            // A new target starts with no lag, so the last car's velocity is not read as a jolt.
+            if (!_initialised) _lagVelocity = target.Body.linearVelocity;
             Vector3 accel = (target.Body.linearVelocity - _lagVelocity) / dt;
             _lagVelocity = target.Body.linearVelocity;
             // Lag opposes acceleration, so the camera falls back when speeding up and drifts

@@ -298,7 +298,7 @@ namespace MIBENIX.Powerups
         List<ArcadeVehicleController> Cars()
         {
             _cars.Clear();
-            _cars.AddRange(FindObjectsByType<ArcadeVehicleController>());
+            _cars.AddRange(FindObjectsByType<ArcadeVehicleController>(FindObjectsSortMode.None));
             return _cars;
         }
 

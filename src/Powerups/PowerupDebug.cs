@@ -96,8 +96,8 @@ namespace MIBENIX.Powerups
             if (_script != null && Time.timeSinceLevelLoad > _audit)
             {
                 _audit = Time.timeSinceLevelLoad + 5f;
-                Debug.Log($"[PWAUDIT] t={Time.timeSinceLevelLoad:0} traffic={FindObjectsByType<TrafficCar>().Length} " +
-                    $"roadworks={FindObjectsByType<TimedCleanup>().Length} tows={FindObjectsByType<TowCable>().Length} " +
+                Debug.Log($"[PWAUDIT] t={Time.timeSinceLevelLoad:0} traffic={FindObjectsByType<TrafficCar>(FindObjectsSortMode.None).Length} " +
+                    $"roadworks={FindObjectsByType<TimedCleanup>(FindObjectsSortMode.None).Length} tows={FindObjectsByType<TowCable>(FindObjectsSortMode.None).Length} " +
                     $"gravity={MIBENIX.Vehicle.ArcadeVehicleController.GravityScale:0.00} weather={(GlobalChaos.WeatherActive ? GlobalChaos.WeatherName : "-")} " +
                     $"fog={RenderSettings.fogDensity:0.0000}");
             }
@@ -109,7 +109,7 @@ namespace MIBENIX.Powerups
                 var k = _script[_scriptIndex++ % _script.Count];
                 if (_all)
                 {
-                    var cars = FindObjectsByType<PowerupSystem>();
+                    var cars = FindObjectsByType<PowerupSystem>(FindObjectsSortMode.None);
                     for (int i = 0; i < cars.Length; i++)
                         Give(cars[i], k, UnityEngine.Random.value < 0.35f
                             ? true : cars[i] == _player);

@@ -129,9 +129,10 @@ namespace MIBENIX.Powerups
             // Cone opens along its own +Z; aim THAT along the flight so the cone
             // spears AHEAD rather than bursting around.
             ps.transform.rotation = Quaternion.LookRotation(dir.sqrMagnitude > 0.01f ? dir : Vector3.forward);
-            // The shape is changed after Emit, so the particles already emitted keep their sphere
-            // spawn; the cone and rotation change only later emission.
+            // Burst emitted from its sphere, so the streaks are cleared and emitted again from the
+            // cone once it is aimed.
             var sh = ps.shape; sh.shapeType = ParticleSystemShapeType.Cone; sh.angle = 30f; sh.radius = 0.4f;
+            ps.Clear(); ps.Emit(14);
         }
 
         public static void Sparks(Vector3 pos, int count = 22)

@@ -261,13 +261,17 @@ namespace MIBENIX.Powerups
                 var rends = visual.GetComponentsInChildren<Renderer>();
                 if (rends.Length > 0)
                 {
+                    // Renderer bounds are world-space and axis-aligned, so they are measured with
+                    // the root unrotated; a yawed root's box would mix length into width.
+                    var rot = go.transform.rotation;
+                    go.transform.rotation = Quaternion.identity;
                     var b = rends[0].bounds;
                     foreach (var r in rends) b.Encapsulate(r.bounds);
-                    // Renderer bounds are world-space and axis-aligned, so the size is brought
-                    // into the traffic car's local frame and made positive, since the inverse
-                    // transform can flip sign on a rotated object.
+                    // The size is brought into the traffic car's local frame and made positive,
+                    // since the inverse transform can flip sign on a mirrored object.
                     size = go.transform.InverseTransformVector(b.size);
                     size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z));
+                    go.transform.rotation = rot;
                 }
             }
             else
@@ -467,7 +471,7 @@ namespace MIBENIX.Powerups
             // The list is shared and refilled on every call, so a caller must finish with it
             // before anything else calls AllCars.
             _cars.Clear();
-            _cars.AddRange(Object.FindObjectsByType<ArcadeVehicleController>());
+            _cars.AddRange(Object.FindObjectsByType<ArcadeVehicleController>(FindObjectsSortMode.None));
             return _cars;
         }
 

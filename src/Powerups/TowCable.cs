@@ -152,7 +152,9 @@ namespace MIBENIX.Powerups
                 Debug.Log($"[POWERUP] tow cable slingshot {name}");
             }
             // Destroying the component fires OnDestroy, which also tears the lines down; the null
-            // checks cover both paths.
+            // checks cover both paths. Disabled first, since the destroy waits for the frame's end
+            // and a later fixed step of this frame would end the tow again.
+            enabled = false;
             Destroy(this);
             if (_outline != null) Destroy(_outline.gameObject);
             if (_cable != null) Destroy(_cable.gameObject);

@@ -102,8 +102,9 @@ namespace MIBENIX.Race
                 LockCar(r, true);
             }
             RaceTime = 0f;
-            // Re-arms the final-lap announcement for a new race.
+            // Re-arms the final-lap announcement and the wrap-up for a new race.
             _finalLapAnnounced = false;
+            _finishRoutine = null;
             UpdatePositions();
             StartCoroutine(CountdownRoutine());
         }

@@ -306,9 +306,9 @@ namespace MIBENIX.Race
             float dh = Mathf.DeltaAngle(r.heading.Length != 0 ? r.heading[a] : 0f,
                                         r.heading.Length != 0 ? r.heading[b] : 0f) * Mathf.Deg2Rad;
             // Spans nodes i-2 to i+2 on baked arc length. On the closed main route near node 0
-            // that span crosses the lap seam, so the distance difference is almost the whole lap
-            // and the radius reads very large.
+            // that span crosses the lap seam, so it is the lap length less the difference.
             float f  = r.distance.Length != 0 ? Mathf.Abs(r.distance[b] - r.distance[a]) : 8f;
+            if (b < a && r.distance.Length != 0) f = r.length - f;
             if (f < 0.1f) f = 8f;
             if (Mathf.Abs(dh) < 1e-4f) return 10000f;
             // Radius is arc length over turn in radians: 16 m through 45 degrees (0.785 rad) gives
@@ -403,6 +403,7 @@ namespace MIBENIX.Race
             for (int k = best.index - 3; k <= best.index + 3; k++)
             {
                 int i = won.Wrap(k);
+                if (won.Has(i, TrackFlag.Merged)) continue;   // as the first pass
                 Vector3 d = pos - won.points[i];
                 float s = d.x * d.x + d.z * d.z + d.y * d.y * 4f;
                 if (s < bestScore) { bestScore = s; best.index = i; }
@@ -469,8 +470,8 @@ namespace MIBENIX.Race
                 int mid = (lo + hi) / 2;
                 // Returns the first node whose cumulative distance is at or past the wrapped
                 // distance; 0 is returned for anything at or before node 0. A main route with no
-                // distance array throws here.
-                if (main.distance[mid] < wrapped) lo = mid + 1; else hi = mid;
+                // distance array reads the summed segment lengths, as TotalLength does.
+                if (DistanceAtNode(mid) < wrapped) lo = mid + 1; else hi = mid;
             }
             return lo;
         }

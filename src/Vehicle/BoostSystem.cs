@@ -98,8 +98,9 @@ namespace MIBENIX.Vehicle
 			// still cannot push past it.
 			float cap = ignoreStackCap ? Mathf.Max(maxStackedSeconds, seconds) : maxStackedSeconds;
 			// Negative time left over is treated as zero before stacking. Example: 2.5 s left plus
-			// 1.5 s, capped at 3.2, gives 3.2; an uncapped 5 s grant on an empty pool gives 5.
-			_remaining = Mathf.Min(cap, Mathf.Max(_remaining, 0f) + seconds);
+			// 1.5 s, capped at 3.2, gives 3.2; an uncapped 5 s grant on an empty pool gives 5. A
+			// grant never shortens a running boost that an uncapped grant left above the cap.
+			_remaining = Mathf.Max(_remaining, Mathf.Min(cap, Mathf.Max(_remaining, 0f) + seconds));
 
 			int idx = (int)source;
 			if (idx >= 0 && idx < CountBySource.Length)

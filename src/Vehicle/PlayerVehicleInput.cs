@@ -205,9 +205,10 @@ namespace MIBENIX.Vehicle
             }
 
             float rawSteer = ApplyDeadzone(_steer.ReadValue<float>());
-            Gamepad pad = _pad ?? Gamepad.current;
+            Gamepad pad = _pad ?? (scheme == ControlScheme.Any ? Gamepad.current : null);
             // The stick is tested directly so that a keyboard press does not take the unsmoothed
-            // path; with no assigned pad, Gamepad.current stands in.
+            // path; with no assigned pad, Gamepad.current stands in for Any, and a keyboard or
+            // phone scheme has no stick of its own.
             if (Mathf.Abs(rawSteer) > 0.001f && pad != null && Mathf.Abs(pad.leftStick.x.ReadValue()) > stickDeadzone)
             {
                 // A sustained gamepad hold reaches the same full lock as keyboard Left/Right;

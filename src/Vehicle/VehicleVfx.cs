@@ -264,7 +264,7 @@ namespace MIBENIX.Vehicle
             if (additive)
             {
                 mat.SetFloat("_Surface", 1f);
-                mat.SetFloat("_Blend", 1f);
+                mat.SetFloat("_Blend", 2f);   // URP blend modes: 0 alpha, 1 premultiply, 2 additive
                 mat.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 mat.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
                 // Transparent particles write no depth, so overlapping puffs and flames blend

@@ -48,6 +48,11 @@ namespace MIBENIX.Tests
             var next = circuit.Locate(main.points[17], at);
             Assert.Equal(17, next.index);
 
+            // Without baked distances the node is found on the summed segment lengths.
+            main.distance = new float[0];
+            circuit.RebuildCache();
+            Assert.Equal(15, circuit.MainIndexAt(circuit.DistanceAtNode(15)));
+
             // An empty circuit gives an invalid position.
             var empty = new GameObject("Empty").AddComponent<TrackCircuit>();
             Assert.False(empty.Locate(Vector3.zero, TrackPosition.None).valid);
