@@ -69,7 +69,9 @@ namespace MIBENIX.AudioSystems
             var json = Resources.Load<TextAsset>("Music/playlist");
             // A missing asset, unparsable JSON or a playlist without a tracks array all leave an
             // empty list, which keeps Update silent.
-            if (json != null) _tracks = JsonUtility.FromJson<Playlist>(json.text)?.tracks ?? new Track[0];
+            if (json != null)
+                try { _tracks = JsonUtility.FromJson<Playlist>(json.text)?.tracks ?? new Track[0]; }
+                catch (Exception) { _tracks = new Track[0]; }
             _a = MakeSource("A", out _lpA); _b = MakeSource("B", out _lpB);
             _active = _a;
             // Added last, after the sources and Instance exist, since the card is built on the
@@ -133,10 +135,11 @@ namespace MIBENIX.AudioSystems
                     other.Stop();
                     // Loaded clips stay resident in memory unless released once the
                     // crossfade settles. UnloadAsset on a clip that is still playing would
-                    // cut the track, so it happens here, after the outgoing source stopped.
+                    // cut the track, so it happens here, after the outgoing source stopped, and not
+                    // when the same track was drawn again and now plays on the active source.
                     if (other.clip != null)
                     {
-                        Resources.UnloadAsset(other.clip);
+                        if (other.clip != _active.clip) Resources.UnloadAsset(other.clip);
                         other.clip = null;
                     }
                 }
@@ -183,7 +186,8 @@ namespace MIBENIX.AudioSystems
             if (clip == null) { Debug.LogWarning($"[MUSIC] missing clip {t.clip}"); return; }
             var incoming = _active == _a ? _b : _a;
             // Reuses the outgoing source when no fade is running; during a fade it cuts the
-            // still-audible outgoing track.
+            // still-audible outgoing track, whose clip is released as the fade's end would.
+            if (incoming.clip != null && incoming.clip != clip && incoming.clip != _active.clip) Resources.UnloadAsset(incoming.clip);
             incoming.clip = clip; incoming.volume = 0f; incoming.Play();
             // -s60musicseek: jump the track to 6 s from the end — handy for reviewing
             // the track-change crossfade without waiting out the whole track.

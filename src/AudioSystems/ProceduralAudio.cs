@@ -245,12 +245,13 @@ namespace MIBENIX.AudioSystems
         {
             int n = Mathf.RoundToInt(SampleRate * duration);
             var data = new float[n];
-            float prev = 0f;
+            float prev = 0f, low = 0f;
             for (int i = 0; i < n; i++)
             {
                 float x = UnityEngine.Random.value * 2f - 1f;
                 // x minus its own heavy low-pass keeps only the high content.
-                prev = (x - Mathf.Lerp(prev, x, 0.05f)); // high-passed friction texture
+                low = Mathf.Lerp(low, x, 0.05f);
+                prev = x - low; // high-passed friction texture
                 // About 1.2% of samples get a random spike for grit.
                 float grit = (UnityEngine.Random.value > 0.988f ? UnityEngine.Random.value * 2f - 1f : 0f);
                 data[i] = Mathf.Clamp(prev * 0.55f + grit * 0.8f, -1f, 1f);

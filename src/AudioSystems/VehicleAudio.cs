@@ -73,8 +73,8 @@ namespace MIBENIX.AudioSystems
             _wind = MakeSource("Audio_Wind", ProceduralAudio.CreateNoise("Wind", 1.2f, 0.35f, 0f), true, 0f, 14f, 90f);
             _tyre = MakeSource("Audio_Tyre", ProceduralAudio.CreateTyreSqueal("Squeal", 0.8f), true, 0f, 12f, 80f);
             _nitrous = MakeSource("Audio_Nitrous", ProceduralAudio.CreateNitrousLoop("NOS", 1.4f), true, 0f, 18f, 120f);
-            // The one-shot source never loops and has no clip. Impacts and landings change its
-            // pitch, and that pitch then carries over to every later one-shot.
+            // The one-shot source never loops and has no clip. Each one-shot sets its pitch;
+            // impacts randomise it.
             _oneShot = MakeSource("Audio_OneShot", null, false, 1f, 16f, 140f);
 
             if (_car != null)
@@ -249,22 +249,22 @@ namespace MIBENIX.AudioSystems
             // Impact 22 or more gives the 0.8 ceiling; impact 11 gives 0.4.
             float v = Mathf.Clamp01(impact / 22f) * 0.8f;
             // Random pitch keeps repeated hits from sounding identical.
-            _oneShot.pitch = UnityEngine.Random.Range(0.8f, 1.2f);
-            PlayOneShot(_clipImpact, v);
+            PlayOneShot(_clipImpact, v, UnityEngine.Random.Range(0.8f, 1.2f));
         }
 
         void HandleLanding(float impact)
         {
             if (impact < 5f || Time.time - _lastLandingTime < 0.3f) return;
             _lastLandingTime = Time.time;
-            // Resets the pitch a collision may have left randomised.
+            // Landings play at the natural pitch.
             _oneShot.pitch = 1f;
             PlayOneShot(_clipLanding, Mathf.Clamp01(impact / 20f) * 0.7f);
         }
 
-        public void PlayOneShot(AudioClip clip, float volume)
+        public void PlayOneShot(AudioClip clip, float volume, float pitch = 1f)
         {
             if (_oneShot == null || clip == null) return;
+            _oneShot.pitch = pitch;
             // Volume is clamped before the master and effects scaling is applied, so callers
             // cannot push a cue above the mix.
             _oneShot.PlayOneShot(clip, Mathf.Clamp01(volume) * masterVolume * GameSettings.Effects);

@@ -204,7 +204,7 @@ namespace MIBENIX.Core
                 // shadows; 1 gives 90 and 2 gives 220 world units.
                 urp.shadowDistance = Shadows == 0 ? 0f : Shadows == 1 ? 90f : 220f;
             }
-            foreach (var cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsInactive.Include))
+            foreach (var cam in UnityEngine.Object.FindObjectsByType<Camera>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
                 var data = cam.GetUniversalAdditionalCameraData();
                 if (data == null) continue;
@@ -215,11 +215,11 @@ namespace MIBENIX.Core
                 data.renderShadows = Shadows > 0;
             }
             if (!Application.isEditor)   // never change the Editor PlayMode volume profiles
-            foreach (var vol in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsInactive.Include))
+            foreach (var vol in UnityEngine.Object.FindObjectsByType<Volume>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (vol.sharedProfile != null && vol.sharedProfile.TryGet<Bloom>(out var bl)) bl.active = Bloom;
 
             // Refresh any live atmosphere so weather changes show without a scene load.
-            foreach (var ta in UnityEngine.Object.FindObjectsByType<TrackAtmosphere>(FindObjectsInactive.Include))
+            foreach (var ta in UnityEngine.Object.FindObjectsByType<TrackAtmosphere>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 ta.Refresh();
 
             var fps = UnityEngine.Object.FindAnyObjectByType<FpsCounter>();

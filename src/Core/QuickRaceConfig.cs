@@ -62,10 +62,10 @@ namespace MIBENIX.Core
         {
             // Solo races keep whatever schemes were picked; only two-player races get rewritten.
             if (!Versus) return;
-            // This is read before Any is turned into KeyboardRight, so a P2 of Any counts as
-            // non-keyboard in the whole-keyboard check below.
+            // This is read before Any is turned into KeyboardRight, so a P2 of Any counts as the
+            // keyboard half it becomes in the whole-keyboard check below.
             bool p2Keyboard = P2Controls == ControlScheme.KeyboardLeft
-                              || P2Controls == ControlScheme.KeyboardRight;
+                              || P2Controls == ControlScheme.KeyboardRight || P2Controls == ControlScheme.Any;
             if (P2Controls == ControlScheme.Any)
                 P2Controls = ControlScheme.KeyboardRight;
 

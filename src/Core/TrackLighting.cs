@@ -172,7 +172,7 @@ namespace MIBENIX.Core
                 // Capture what each renderer carries before our block is applied, so
                 // the dry finish can be restored exactly.
                 var roads = new System.Collections.Generic.List<Renderer>();
-                foreach (var r in Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude))
+                foreach (var r in Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                     if (r.name.StartsWith("ROAD_", System.StringComparison.OrdinalIgnoreCase)) roads.Add(r);
                 _roadRenderers = roads.ToArray();
                 _roadOriginal = new MaterialPropertyBlock[_roadRenderers.Length];

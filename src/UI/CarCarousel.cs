@@ -113,8 +113,9 @@ namespace MIBENIX.UI
             _index = Mathf.Clamp(i, 0, _plates.Count - 1);
             // Only a jump of more than one index on a directed move is a wrap. With 6 plates going
             // right from 5 to 0, the change is -5, so scroll shifts by -6, from 5 to -1. The lerp
-            // then travels one step to 0 instead of sliding back across five plates.
-            if (dir != 0 && Mathf.Abs(_index - prev) > 1)
+            // then travels one step to 0 instead of sliding back across five plates. A row that
+            // fits in the visible count does not loop, so it slides back with no shift.
+            if (dir != 0 && Mathf.Abs(_index - prev) > 1 && _plates.Count > _visible)
                 _scroll += (_index - prev) - dir;
             _lastDir = dir;
             // onChanged fires only for user-driven picks, so a programmatic Set does not echo back

@@ -727,6 +727,8 @@ namespace MIBENIX.UI
             QuickRaceConfig.FreeRoam = false;
             QuickRaceConfig.PlayerCount = 1;
             QuickRaceConfig.P1Controls = ControlScheme.Any;
+            // Versus may have left no opponents; one player needs someone to race.
+            QuickRaceConfig.OpponentCount = Mathf.Max(QuickRaceConfig.OpponentCount, 1);
         }
 
         private void SetVersus()
@@ -1184,10 +1186,10 @@ namespace MIBENIX.UI
             if (_band != null)
                 _band.alpha = Mathf.MoveTowards(_band.alpha, hideBand ? 0f : 1f, Time.unscaledDeltaTime * 4f);
 
-            // The backdrop and shadow are looked up once, and their starting scale and rotation
-            // are kept as the base. Every later frame scales from that base rather than
-            // compounding on the last frame's value.
-            if (_backdrop == null)
+            // The backdrop and shadow are looked up until either is found, and their starting
+            // scale and rotation are kept as the base. Every later frame scales from that base
+            // rather than compounding on the last frame's value.
+            if (_backdrop == null && _shadow == null)
             {
                 // The backdrop hangs off the camera.
                 _backdrop = _cam.transform.Find("MenuBackdrop");
@@ -1475,7 +1477,7 @@ namespace MIBENIX.UI
             if (_panel == Panel.Versus) LayoutVersusCars();
             QuickRaceConfig.VehicleAssetName = prefab.name;
 
-            var cfg = vehicleConfigs.Find(v => v != null && prefab.name.Contains(v.name));
+            var cfg = ConfigFor(prefab);
             if (cfg != null)
             {
                 _carName.text = cfg.displayName.ToUpper();
@@ -1602,7 +1604,7 @@ namespace MIBENIX.UI
 
             // No menu input while the options menu is open, nor on the frame it closes, so the
             // key that closed it does not act here too.
-            _repeatCooldown -= Time.deltaTime;
+            _repeatCooldown -= Time.unscaledDeltaTime;
             // The repeat cooldown above still counts down while the options menu is open, so a
             // held stick is ready again as soon as it closes.
             if (OptionsMenu.IsOpen || OptionsMenu.ClosedFrame == Time.frameCount) return;

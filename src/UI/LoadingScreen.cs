@@ -103,14 +103,14 @@ namespace MIBENIX.UI
 
             // LOD: force every group to level 0, then level 1, then hand it back, so
             // the level switching happens now, behind the cover.
-            var groups = FindObjectsByType<LODGroup>(FindObjectsInactive.Exclude);
+            var groups = FindObjectsByType<LODGroup>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (var g in groups) g.ForceLOD(0);
             // Waiting for end of frame makes each forced level actually render before the next
             // switch.
             for (int i = 0; i < 3; i++) yield return new WaitForEndOfFrame();
-            foreach (var g in groups) g.ForceLOD(1);
+            foreach (var g in groups) if (g != null) g.ForceLOD(1);
             for (int i = 0; i < 2; i++) yield return new WaitForEndOfFrame();
-            // The null check covers groups destroyed during the waits above.
+            // The null checks cover groups destroyed during the waits.
             foreach (var g in groups) if (g != null) g.ForceLOD(-1); // back to its own reckoning
             SetProgress(1f);
 

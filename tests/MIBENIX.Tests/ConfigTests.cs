@@ -25,8 +25,9 @@ namespace MIBENIX.Tests
             Assert.Equal((ControlScheme.KeyboardLeft, ControlScheme.KeyboardRight), Sanitise(2, ControlScheme.Any, ControlScheme.Any));
             // The same half twice: P1 moves to the other half.
             Assert.Equal((ControlScheme.KeyboardRight, ControlScheme.KeyboardLeft), Sanitise(2, ControlScheme.KeyboardLeft, ControlScheme.KeyboardLeft));
-            // P1 on the whole keyboard while P2 holds a half.
+            // P1 on the whole keyboard while P2 holds a half, or Any, which becomes the arrows.
             Assert.Equal((ControlScheme.KeyboardLeft, ControlScheme.KeyboardRight), Sanitise(2, ControlScheme.Keyboard, ControlScheme.KeyboardRight));
+            Assert.Equal((ControlScheme.KeyboardLeft, ControlScheme.KeyboardRight), Sanitise(2, ControlScheme.Keyboard, ControlScheme.Any));
             // A pad or phone on P2 gives P1 the whole keyboard.
             Assert.Equal((ControlScheme.Keyboard, ControlScheme.Gamepad1), Sanitise(2, ControlScheme.Gamepad1, ControlScheme.Gamepad1));
             // P2 on the whole keyboard while P1 holds a half gets the other half.

@@ -54,6 +54,26 @@ namespace MIBENIX.Tests
         }
 
         [Fact]
+        public void ThePadStepsThroughTheMenuWithTimeStopped()
+        {
+            TestGame.Start();
+            Time.timeScale = 0f;
+            var pad = UnityEngine.InputSystem.Gamepad.Add();
+            for (int i = 0; i < 2; i++)
+            {
+                pad.Set("dpad/down", 1f);
+                Engine.Run(0.3f);   // past the stick's repeat cooldown
+                pad.Set("dpad/down", 0f);
+                Engine.Frame();
+            }
+            pad.Set("buttonSouth", 1f);
+            Engine.Frame();
+            // Down twice is DRIFT MODE: its car select.
+            Assert.True(QuickRaceConfig.FreeRoam);
+            Assert.True(TestGame.Shows("PICK YOUR RIDE"));
+        }
+
+        [Fact]
         public void CarSelectFollowsCarsTrimsAndPaintsThenGoesToRaceSettings()
         {
             TestGame.Start();
@@ -166,11 +186,15 @@ namespace MIBENIX.Tests
             PhoneControllerServer.Stop();
             Environment.SetEnvironmentVariable("MIBENIX_PHONE_PORT", TestGame.FreePort().ToString());
             TestGame.Start();
+            var shadow = new GameObject("ContactShadow").transform;
             Press("downArrow");
             Press("enter");   // VS MODE
             Assert.True(TestGame.Shows("P1   MIBENIX 2.5T   KEYS: WASD   READY?"));
             Assert.True(TestGame.Shows("P2   MIBENIX R   KEYS: ARROWS   READY?"));
             Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Transform>().Count(t => t.name == "PreviewHolder"));
+            // The showroom's contact shadow stretches under both cars, once.
+            Engine.Run(0.5f);
+            Assert.Equal(1.9f, shadow.localScale.x, 3);
 
             Press("d");           // P1's carousel
             Press("leftArrow");   // P2's, round the end
