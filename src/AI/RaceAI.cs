@@ -294,7 +294,8 @@ namespace MIBENIX.AI
 
             // Not committed yet: decide as each branch comes into view. A decided fork that has left
             // the view is decided afresh when the kart comes round to it again.
-            if (!System.Linq.Enumerable.Contains(circuit.BranchesLeavingAhead(_where.mainDistance, 150f), _decidedFork)) _decidedFork = -1;
+            if (!System.Linq.Enumerable.Contains(circuit.BranchesLeavingAhead(_where.mainDistance, 150f), _decidedFork))
+                _decidedFork = -1;
             foreach (int bi in circuit.BranchesLeavingAhead(_where.mainDistance, 150f))
             {
                 // Each fork is decided once. Repeated calls while the same branch stays in view do
