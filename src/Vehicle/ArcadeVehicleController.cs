@@ -95,7 +95,7 @@ namespace MIBENIX.Vehicle
         public BoostSystem Boost { get; private set; }
 
         public float SpeedMs { get; private set; }
-        public float SpeedKph => SpeedMs * 3.6f;
+        public float SpeedKph => SpeedMs * VehicleConfig.MsToKph;
         public float ForwardSpeedMs { get; private set; }
         public float LateralSpeed { get; private set; }
         public float SlipAngle { get; private set; }        // degrees, body vs travel
@@ -504,9 +504,9 @@ namespace MIBENIX.Vehicle
             float maxDist = config.suspensionRestLength + config.wheelRadius;
 
             // Hits on our own chassis do not count as ground.
-            const QueryTriggerInteraction hit = QueryTriggerInteraction.Ignore;
+            const QueryTriggerInteraction queryTriggers = QueryTriggerInteraction.Ignore;
             bool hitRoad = Physics.SphereCast(origin, radius, dir, out RaycastHit hitInfo,
-                                               maxDist - radius, groundMask, hit);
+                                               maxDist - radius, groundMask, queryTriggers);
             // A hit on the car's own rigidbody counts as airborne for this wheel. The suspension
             // resets to rest length so the next contact does not see a false damper spike.
             if (!hitRoad || hitInfo.collider.attachedRigidbody == Body)
@@ -532,7 +532,7 @@ namespace MIBENIX.Vehicle
             // The follow-up ray reaches 0.4 m further, so it can still find a normal when the
             // sphere's hit lies at a kerb edge.
             if (Physics.Raycast(origin, dir, out RaycastHit hitNormal,
-                                maxDist + 0.4f, groundMask, hit) &&
+                                maxDist + 0.4f, groundMask, queryTriggers) &&
                 hitNormal.collider.attachedRigidbody != Body)
             {
                 contactNormal = hitNormal.normal;
@@ -862,8 +862,8 @@ namespace MIBENIX.Vehicle
             // give 1, so AWD with all four down is no stronger than two-wheel drive.
             float driveScale = Mathf.Clamp(powered / 2f, 0.5f, 1f);
 
-            float topMul = config.TopSpeedMs * TopSpeedMultiplier * _surface.topSpeed;
-            float cap = topMul + Boost.TopSpeedBonusMs;
+            float surfaceTopSpeed = config.TopSpeedMs * TopSpeedMultiplier * _surface.topSpeed;
+            float cap = surfaceTopSpeed + Boost.TopSpeedBonusMs;
 
             // During a drift, drive blends toward the travel direction.
             Vector3 driveDir = _fwd;
@@ -882,7 +882,7 @@ namespace MIBENIX.Vehicle
             {
                 // The acceleration curve is sampled against the surface-scaled top speed, so a
                 // slow surface reaches the tail of the curve sooner.
-                float speedT = Mathf.Clamp01(speed / Mathf.Max(1f, topMul));
+                float speedT = Mathf.Clamp01(speed / Mathf.Max(1f, surfaceTopSpeed));
                 float curve = Mathf.Max(0f, config.accelerationCurve.Evaluate(speedT));
                 float drift = IsDrifting ? config.driftDrive : 1f;
 
@@ -1004,22 +1004,22 @@ namespace MIBENIX.Vehicle
 
             // Slip beyond 22 degrees outside a drift pulls the intended yaw
             // toward the slide.
-            float too = Mathf.Abs(SlipAngle) - 22f;
-            if (too > 0f && !IsDrifting)
-                desiredYaw += Mathf.Sign(SlipAngle) * too * 0.06f;
+            float excessSlip = Mathf.Abs(SlipAngle) - 22f;
+            if (excessSlip > 0f && !IsDrifting)
+                desiredYaw += Mathf.Sign(SlipAngle) * excessSlip * 0.06f;
 
             if (IsDrifting)
             {
                 // Drift yaw scales inversely with speed, so the same wheel
                 // angle gives a similar slide radius; the floor protects the
                 // slow end.
-                float cyaw = Mathf.Lerp(config.driftTurnAccelWide, config.driftTurnAccelTight,
-                                        DriftTightness)
+                float driftTurnAccel = Mathf.Lerp(config.driftTurnAccelWide, config.driftTurnAccelTight,
+                                                  DriftTightness)
                             * Mathf.Lerp(0.8f, 1f, _surface.lateralCap);
                 // The minimum divisor of 6 m/s stops drift yaw from blowing up near the drift's
                 // minimum speed.
-                float counter = DriftDirection * cyaw / Mathf.Max(absSpeed, 6f);
-                desiredYaw = Mathf.Lerp(desiredYaw, counter, DriftBlend);
+                float driftYaw = DriftDirection * driftTurnAccel / Mathf.Max(absSpeed, 6f);
+                desiredYaw = Mathf.Lerp(desiredYaw, driftYaw, DriftBlend);
             }
 
             if (logSteerStalls) WatchSteerStall(desiredYaw, dt);
@@ -1042,25 +1042,25 @@ namespace MIBENIX.Vehicle
         {
             // With only some wheels down and the chassis tilted away from the
             // ground, use near-full authority to settle it.
-            float gn = GroundedFraction;
+            float authority = GroundedFraction;
             // When at least one wheel but fewer than four are grounded and the tilt exceeds 12°,
             // authority is raised to 0.9, so a car tipped onto two wheels is righted firmly.
             float normalTilt = Vector3.Angle(transform.up, GroundNormal);
             if (GroundedWheels > 0 && GroundedWheels < 4 && normalTilt > 12f)
-                gn = Mathf.Max(gn, 0.9f);
+                authority = Mathf.Max(authority, 0.9f);
 
             // Roll toward ground normal.
             float rollErr = Vector3.SignedAngle(transform.up, GroundNormal, transform.forward);
             float rollRate = Vector3.Dot(Body.angularVelocity, transform.forward);
             Body.AddTorque(transform.forward * (rollErr * config.rollStiffness
-                                                - rollRate * config.rollDamping) * gn,
+                                                - rollRate * config.rollDamping) * authority,
                            ForceMode.Acceleration);
 
             // Pitch toward ground normal (stops nose-diving through bumps).
             float pitchErr = Vector3.SignedAngle(transform.up, GroundNormal, transform.right);
             float pitchRate = Vector3.Dot(Body.angularVelocity, transform.right);
             Body.AddTorque(transform.right * (pitchErr * config.pitchStiffness
-                                              - pitchRate * config.pitchDamping) * gn,
+                                              - pitchRate * config.pitchDamping) * authority,
                            ForceMode.Acceleration);
         }
 
@@ -1098,11 +1098,11 @@ namespace MIBENIX.Vehicle
                 : 0.7f;
 
             float levelStiffness = config.airAlign * authority;
-            // The stiffness is squared into the spring term, while rollDamp = 2k acts as the
+            // The stiffness is squared into the spring term, while levelDamp = 2k acts as the
             // damping term, which gives a critically damped response: level quickly without
             // overshoot.
-            float levelDamping = levelStiffness * levelStiffness;
-            float rollDamp = 2f * levelStiffness;
+            float levelSpring = levelStiffness * levelStiffness;
+            float levelDamp = 2f * levelStiffness;
 
             float rollErr = Vector3.SignedAngle(transform.up, Vector3.ProjectOnPlane(faceNormal, transform.forward), transform.forward);
             float rollRate = Vector3.Dot(Body.angularVelocity, transform.forward);
@@ -1114,9 +1114,9 @@ namespace MIBENIX.Vehicle
             float playerPitch = Input?.AirPitch ?? 0f;
             float pitchTarget = playerPitch * config.airPitchRate;
 
-            Vector3 torque = transform.forward * (rollErr * Mathf.Deg2Rad * levelDamping - rollRate * rollDamp)
-                           + transform.right * (pitchErr * Mathf.Deg2Rad * levelDamping * (Mathf.Abs(playerPitch) > 0.05f ? 0.3f : 1f)
-                                                + (pitchTarget - pitchRate) * rollDamp);
+            Vector3 torque = transform.forward * (rollErr * Mathf.Deg2Rad * levelSpring - rollRate * levelDamp)
+                           + transform.right * (pitchErr * Mathf.Deg2Rad * levelSpring * (Mathf.Abs(playerPitch) > 0.05f ? 0.3f : 1f)
+                                                + (pitchTarget - pitchRate) * levelDamp);
 
             // Air steering: track a yaw rate set by the steer input.
             float airSteer = Shaped(_steer) * config.airSteerRate;
@@ -1137,7 +1137,7 @@ namespace MIBENIX.Vehicle
             Vector3 pos = Body.position;
             Vector3 velocity = Body.linearVelocity;
 
-            Vector3 lowAccel = Physics.gravity * config.airGravityMultiplier * GravityScale;
+            Vector3 airGravity = Physics.gravity * config.airGravityMultiplier * GravityScale;
 
             HasLandingPrediction = false;
 
@@ -1148,7 +1148,7 @@ namespace MIBENIX.Vehicle
             {
                 // Constant-acceleration step of the projectile. Drag and the levelling forces are
                 // not included, so the predicted time is approximate.
-                Vector3 next = pos + velocity * Step + 0.5f * lowAccel * Step * Step;
+                Vector3 next = pos + velocity * Step + 0.5f * airGravity * Step * Step;
                 Vector3 delta = next - pos;
                 float dist = delta.magnitude;
                 if (dist > 0.001f
@@ -1167,7 +1167,7 @@ namespace MIBENIX.Vehicle
                 }
 
                 pos = next;
-                velocity += lowAccel * Step;
+                velocity += airGravity * Step;
             }
         }
 
@@ -1216,8 +1216,8 @@ namespace MIBENIX.Vehicle
 
         void UpdateGearAndRpm(float dt)
         {
-            float topMul = Mathf.Max(1f, config.TopSpeedMs);
-            float speedFrac = Mathf.Clamp01(Mathf.Abs(ForwardSpeedMs) / topMul);
+            float topSpeed = Mathf.Max(1f, config.TopSpeedMs);
+            float speedFrac = Mathf.Clamp01(Mathf.Abs(ForwardSpeedMs) / topSpeed);
 
             _gearShiftCooldown -= dt;
             // Gears split the speed range evenly. At 50% of top speed, floor(0.5 * 6) + 1 = 4. The
@@ -1433,20 +1433,20 @@ namespace MIBENIX.Vehicle
 
             // On stay the car's own velocity is used; on enter the relative velocity is used,
             // because after the solver has run the body's velocity may already be deflected.
-            Vector3 velForward = Body.linearVelocity;
+            Vector3 impactVelocity = Body.linearVelocity;
             if (enter)
             {
                 Vector3 relV = c.relativeVelocity;
                 // On enter, relativeVelocity is flipped if needed so it points into the wall
                 // (negative along the normal), since its sign depends on which body is treated as
                 // "other".
-                velForward = Vector3.Dot(relV, avgNormal) < 0f ? relV : -relV;
+                impactVelocity = Vector3.Dot(relV, avgNormal) < 0f ? relV : -relV;
             }
 
-            float impactSpeed = velForward.magnitude;
+            float impactSpeed = impactVelocity.magnitude;
             if (impactSpeed < 1f) return;
 
-            float into = -Vector3.Dot(velForward, avgNormal);
+            float into = -Vector3.Dot(impactVelocity, avgNormal);
             // Contacts that barely push into the wall, 0.3 m/s or less, are ignored so that
             // sliding along a wall does not keep re-triggering a response.
             if (into <= 0.3f) return;
@@ -1457,7 +1457,7 @@ namespace MIBENIX.Vehicle
 
             // Removing the into-wall component leaves the velocity along the wall. Example:
             // velocity (10,0,0) against normal (-1,0,0) gives into 10 and alongWall zero.
-            Vector3 alongWall = velForward + avgNormal * into;
+            Vector3 alongWall = impactVelocity + avgNormal * into;
 
             // Frontal hits keep a fraction of speed with a small bounce; glancing
             // hits slide along the wall with scrub. A substantial hit cancels a drift.
@@ -1465,8 +1465,8 @@ namespace MIBENIX.Vehicle
             {
                 if (frontal > 0.75f)
                 {
-                    Vector3 impulse = alongWall * config.frontalSpeedRetention + avgNormal * into * 0.12f;
-                    Body.linearVelocity = new Vector3(impulse.x, Body.linearVelocity.y, impulse.z);
+                    Vector3 bounced = alongWall * config.frontalSpeedRetention + avgNormal * into * 0.12f;
+                    Body.linearVelocity = new Vector3(bounced.x, Body.linearVelocity.y, bounced.z);
                 }
                 else
                 {

@@ -142,7 +142,7 @@ namespace MIBENIX.Vehicle
 			: 0f;
 
 		public float TopSpeedBonusMs => IsBoosting && _car != null && _car.config != null
-			? _car.config.boostTopSpeedBonusKph * (1f / 3.6f) * _strength
+			? _car.config.boostTopSpeedBonusKph * VehicleConfig.KphToMs * _strength
 			: 0f;
 
 		void FixedUpdate()
