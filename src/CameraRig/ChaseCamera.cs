@@ -246,11 +246,11 @@ namespace MIBENIX.CameraRig
 
             // ---- where it looks -----------------------------------------------
 
-            Vector3 velocityDir = target.Body.linearVelocity;
+            Vector3 velocity = target.Body.linearVelocity;
             // Velocity only steers the aim above 2 m/s, since its direction is noise when nearly
             // stopped.
-            Vector3 travel = velocityDir.sqrMagnitude > 4f
-                ? Vector3.Lerp(target.transform.forward, velocityDir.normalized, 0.35f)
+            Vector3 travel = velocity.sqrMagnitude > 4f
+                ? Vector3.Lerp(target.transform.forward, velocity.normalized, 0.35f)
                 : target.transform.forward;
 
             Vector3 lookTarget = target.transform.position + travel * lookAheadDistance
@@ -288,15 +288,15 @@ namespace MIBENIX.CameraRig
             if (avoidGeometry && Mode != CameraMode.Hood)
             {
                 Vector3 carPoint = target.transform.position + Vector3.up * 0.75f;
-                Vector3 flat = finalPos - carPoint;
-                float flatMag = flat.magnitude;
-                if (flatMag > 0.05f &&
-                    Physics.SphereCast(carPoint, occlusionRadius, flat.normalized, out RaycastHit hit,
-                                       flatMag, occlusionMask, QueryTriggerInteraction.Ignore))
+                Vector3 toCamera = finalPos - carPoint;
+                float toCameraDistance = toCamera.magnitude;
+                if (toCameraDistance > 0.05f &&
+                    Physics.SphereCast(carPoint, occlusionRadius, toCamera.normalized, out RaycastHit hit,
+                                       toCameraDistance, occlusionMask, QueryTriggerInteraction.Ignore))
                 {
                     // The camera stays at least 1.1 from the car even if the blocker is closer, so
                     // it never enters the car's body. 0.15 is kept clear of the hit surface.
-                    finalPos = carPoint + flat.normalized * Mathf.Max(1.1f, hit.distance - 0.15f);
+                    finalPos = carPoint + toCamera.normalized * Mathf.Max(1.1f, hit.distance - 0.15f);
                 }
             }
 

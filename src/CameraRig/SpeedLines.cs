@@ -97,12 +97,11 @@ namespace MIBENIX.CameraRig
 
             if (car != null && car.config != null && _cam.Mode != CameraMode.Hood)
             {
-                // The floor avoids a zero-width InverseLerp range on a bad config. Despite the
-                // name topMs, the values here are km/h.
-                float topMs = Mathf.Max(1f, car.config.topSpeedKph);
+                // The floor avoids a zero-width InverseLerp range on a bad config.
+                float topKph = Mathf.Max(1f, car.config.topSpeedKph);
                 // Example: with a 200 km/h top and startFraction 0.62, streaks start at 124 and
                 // reach maxRate at 200.
-                float f = Mathf.InverseLerp(topMs * startFraction, topMs, car.SpeedKph);
+                float f = Mathf.InverseLerp(topKph * startFraction, topKph, car.SpeedKph);
                 // Square it so the streaks ramp up visibly rather than fading in.
                 rate = f * f * maxRate;
                 if (car.Boost != null && car.Boost.IsBoosting) rate += boostRate * car.Boost.Intensity;

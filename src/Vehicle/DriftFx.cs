@@ -195,8 +195,8 @@ namespace MIBENIX.Vehicle
 				{
 					// Eased value rather than the raw state: the plume swells and thins instead
 					// of appearing and vanishing.
-					float sp = _car.Boost.Intensity;
-					_boostTrails[i].widthMultiplier = Mathf.Lerp(0.08f, 0.16f, sp);
+					float intensity = _car.Boost.Intensity;
+					_boostTrails[i].widthMultiplier = Mathf.Lerp(0.08f, 0.16f, intensity);
 				}
 			}
 		}

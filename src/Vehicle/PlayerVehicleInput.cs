@@ -222,8 +222,7 @@ namespace MIBENIX.Vehicle
             // The tooltips give seconds per full sweep, so the step per frame is deltaTime divided
             // by that time; 0.16 s means about 0.1 per frame at 60 fps.
             float rate = input ? keyboardSteerRamp : keyboardSteerRelease;
-            float target = rawSteer;
-            _smoothedSteer = Mathf.MoveTowards(_smoothedSteer, target, Time.deltaTime /
+            _smoothedSteer = Mathf.MoveTowards(_smoothedSteer, rawSteer, Time.deltaTime /
                 Mathf.Max(0.0001f, rate));
         }
 

@@ -81,7 +81,7 @@ namespace MIBENIX.Vehicle
                 // slingshot; re-entering resets the timer.
                 if (_lostTimer > 0.18f)
                 {
-                    _boost?.Add(MIBENIX.Core.BoostSource.Slipstream, slingshotStrength, slingshotSeconds);
+                    _boost?.Add(BoostSource.Slipstream, slingshotStrength, slingshotSeconds);
                     OnSlingshot?.Invoke();
                     // Emptying the meter makes the slingshot fire once per charge; without it, it
                     // would refire every tick.

@@ -270,7 +270,7 @@ namespace MIBENIX.Vehicle
                 // Transparent particles write no depth, so overlapping puffs and flames blend
                 // instead of cutting into one another.
                 mat.SetFloat("_ZWrite", 0f);
-                mat.renderQueue = 3000;
+                mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             }
             else
             {
@@ -278,7 +278,7 @@ namespace MIBENIX.Vehicle
                 mat.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
                 mat.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                 mat.SetFloat("_ZWrite", 0f);
-                mat.renderQueue = 3000;
+                mat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             }
             r.sharedMaterial = mat;
             r.renderMode = ParticleSystemRenderMode.Billboard;
@@ -340,8 +340,8 @@ namespace MIBENIX.Vehicle
                 // Grounded wheel slipping sideways while the car is moving.
                 bool drifting = w.grounded && Mathf.Abs(w.lateralSlip) > smokeSlipThreshold && _car.SpeedKph > 18f;
                 // Driving on dirt at speed kicks up dust.
-                bool sandBurnout = w.grounded && w.surface == SurfaceType.Dirt && _car.SpeedKph > 35f;
-                if (sandBurnout) drifting = true;
+                bool dirtDust = w.grounded && w.surface == SurfaceType.Dirt && _car.SpeedKph > 35f;
+                if (dirtDust) drifting = true;
                 bool frozen = w.surface == SurfaceType.Ice || w.surface == SurfaceType.Snow || w.surface == SurfaceType.PackedSnow;
                 // Only the wheels whose contact point lies behind the car's origin (local z below
                 // zero) smoke from a drift. Ice and snow surfaces never produce drift smoke.
@@ -351,10 +351,10 @@ namespace MIBENIX.Vehicle
                 var em = ps.emission;
                 if (drifting)
                 {
-                    // Soft cloud colour for the sand burnout phase only; normal drifts stay white.
-                    bool sandPhase = sandBurnout && !sliding && !(Mathf.Abs(w.lateralSlip) > smokeSlipThreshold);
-                    var mainM = ps.main;
-                    mainM.startColor = sandPhase
+                    // Soft cloud colour for the dirt dust phase only; normal drifts stay white.
+                    bool dustOnly = dirtDust && !sliding && !(Mathf.Abs(w.lateralSlip) > smokeSlipThreshold);
+                    var main = ps.main;
+                    main.startColor = dustOnly
                         ? new ParticleSystem.MinMaxGradient(
                             new Color(0.92f, 0.8f, 0.58f, 0.95f), new Color(0.8f, 0.66f, 0.44f, 0.9f))
                         : new ParticleSystem.MinMaxGradient(
@@ -366,7 +366,7 @@ namespace MIBENIX.Vehicle
                     float slipFactor = Mathf.Clamp01((Mathf.Abs(w.lateralSlip) - smokeSlipThreshold) / 9f);
                     // More smoke with more slip; drifting rear wheels always smoke thickly.
                     em.rateOverTime = sliding ? Mathf.Max(14f, Mathf.Lerp(6f, 22f, slipFactor))
-                        : sandBurnout && !(Mathf.Abs(w.lateralSlip) > smokeSlipThreshold) ? 6f
+                        : dirtDust && !(Mathf.Abs(w.lateralSlip) > smokeSlipThreshold) ? 6f
                         : Mathf.Lerp(6f, 22f, slipFactor);
                     // The emitter is moved to the live contact point each frame. Because the smoke
                     // simulates in world space, puffs already emitted stay where they were laid
