@@ -46,7 +46,7 @@ namespace MIBENIX.AI
         [Range(0f, 1f)] public float powerupSkill = 0.55f;
 
         [Header("Catch-up")]
-        [Tooltip("Mild assistance only; the brief forbids obvious rubber-banding.")]
+        [Tooltip("Mild assistance only; never obvious rubber-banding.")]
         [Range(0f, 0.25f)] public float catchupStrength = 0.07f;
         /// <summary>
         /// No unit is stated in the code.

@@ -1,3 +1,4 @@
+using System.Linq;
 using MIBENIX.Core;
 using MIBENIX.Powerups;
 using MIBENIX.Race;
@@ -110,10 +111,10 @@ namespace MIBENIX.AI
         // (Start runs once; a runtime-spawned kart reaches it on its first frame, before it accelerates.)
         void Start()
         {
-            _t = TraitsFor(personality);
+            _traits = TraitsFor(personality);
         }
 
-        RaceAI.Traits _t;
+        Traits _traits;
 
         void FixedUpdate()
         {
@@ -167,8 +168,8 @@ namespace MIBENIX.AI
             float steer = PursuitSteer(target);
 
             // ---- speed: corners, target speed, hills -------------------------
-            float target_kph = TargetSpeed(out var floorKph);
-            ApplyPedals(target_kph, floorKph);
+            float targetKph = TargetSpeed(out var floorKph);
+            ApplyPedals(targetKph, floorKph);
 
             ApplyDrift(dt, ref steer);
             ApplyMistakes(dt, ref steer);
@@ -285,7 +286,7 @@ namespace MIBENIX.AI
                 // the shared section.
                 if (!near && ahead > Mathf.Max(12f, behind + 12f))
                 {
-                    if (ForceBranch != null && (_progress != null) && _progress.isPlayer)
+                    if (ForceBranch != null && _progress != null && _progress.isPlayer)
                         Debug.Log($"[FORK] gave up on {committed.name}: past {ahead:0} m (shared {behind:0} m), where={_where.mainDistance:0}");
                     _plannedBranch = -1;   // missed it: fold back to the main line
                 }
@@ -294,7 +295,7 @@ namespace MIBENIX.AI
 
             // Not committed yet: decide as each branch comes into view. A decided fork that has left
             // the view is decided afresh when the kart comes round to it again.
-            if (!System.Linq.Enumerable.Contains(circuit.BranchesLeavingAhead(_where.mainDistance, 150f), _decidedFork))
+            if (!circuit.BranchesLeavingAhead(_where.mainDistance, 150f).Contains(_decidedFork))
                 _decidedFork = -1;
             foreach (int bi in circuit.BranchesLeavingAhead(_where.mainDistance, 150f))
             {
@@ -319,8 +320,8 @@ namespace MIBENIX.AI
                 float cs = profile.cornerSpeed;
                 // Example for Balanced, risk 0.5 and cornerSpeed 1.0: 0.55 - 0.5 × 0.45 + 0.1 ×
                 // 0.8 = 0.405. A route whose kind is not "Shortcut" drops to 0.255.
-                float eagerness = 0.55f + _t.shortcutBias
-                                  - c.risk * (0.45f - _t.shortcutBias * 0.6f) + (cs - 0.9f) * 0.8f;
+                float eagerness = 0.55f + _traits.shortcutBias
+                                  - c.risk * (0.45f - _traits.shortcutBias * 0.6f) + (cs - 0.9f) * 0.8f;
                 if (c.kind != "Shortcut") eagerness -= 0.15f;
                 // The clamp keeps the pick chance between 8% and 92%, so no driver always or never
                 // takes a route.
@@ -348,7 +349,7 @@ namespace MIBENIX.AI
         {
             float n = Mathf.PerlinNoise(_wanderSeed, Time.time * 0.25f);
             // The output lies between ±(profile.lineError × trait lineError) metres.
-            return (n - 0.5f) * 2f * profile.lineError * _t.lineError;
+            return (n - 0.5f) * 2f * profile.lineError * _traits.lineError;
         }
 
         /// Highest speed the driver will run right now: the car's own top speed, pulled
@@ -357,11 +358,11 @@ namespace MIBENIX.AI
         {
             VehicleConfig cfg = _car.config;
             float top = cfg.topSpeedKph;
-            float cornerSkill = profile.cornerSpeed + _t.cornerBonus;
-            float decel = cfg.brakeDeceleration * 0.72f * _t.brakeLate;
+            float cornerSkill = profile.cornerSpeed + _traits.cornerBonus;
+            float decel = cfg.brakeDeceleration * 0.72f * _traits.brakeLate;
             // The upper bound starts 15% above top speed, in m/s, so a clear road never caps below
             // the car's top speed.
-            float best = top / 3.6f * 1.15f;
+            float best = top / VehicleConfig.MsToKph * 1.15f;
             floorKph = 0f;
 
             for (float d = 4f; d <= scanDistance; d += 6f)
@@ -374,7 +375,7 @@ namespace MIBENIX.AI
                 // This is v = √(a·r). With aLat 10 and radius 40 the corner speed is 20 m/s. The
                 // max with 1 keeps a zero radius from giving zero.
                 float cornerSpeed = Mathf.Sqrt(Mathf.Max(1f, aLat * p.radius));
-                float target = Mathf.Min(p.speedHint / 3.6f, cornerSpeed) * cornerSkill;
+                float target = Mathf.Min(p.speedHint / VehicleConfig.MsToKph, cornerSpeed) * cornerSkill;
                 // This is the speed that can still be braked down to the target within d - 6 m, v²
                 // = t² + 2ad. The last 6 m count as no braking room.
                 float reachable = Mathf.Sqrt(target * target + 2f * decel * Mathf.Max(0f, d - 6f));
@@ -384,7 +385,7 @@ namespace MIBENIX.AI
                 if (p.minSpeed > 0f && d < 140f) floorKph = Mathf.Max(floorKph, p.minSpeed);
             }
 
-            float kph = best * 3.6f;
+            float kph = best * VehicleConfig.MsToKph;
 
             // Catch-up: raise the target when running behind the leader, shave it when well ahead.
             RacerProgress leader = RaceManager.Instance != null ? RaceManager.Instance.LeadingPlayer : null;
@@ -462,7 +463,7 @@ namespace MIBENIX.AI
             PathPoint soon = Sample(12f);
             PathPoint later = Sample(12f + Mathf.Max(30f, _car.SpeedMs * 1.4f));
             float bend = Vector3.SignedAngle(soon.forward, later.forward, Vector3.up);
-            bool inAir = (soon.flags & (TrackFlag.Gap | TrackFlag.Takeoff)) != 0
+            bool jumpAhead = (soon.flags & (TrackFlag.Gap | TrackFlag.Takeoff)) != 0
                       || (later.flags & (TrackFlag.Gap | TrackFlag.Takeoff)) != 0;
 
             if (!_car.IsDrifting)
@@ -470,11 +471,11 @@ namespace MIBENIX.AI
                 _input.handbrake = false;
                 // Drifting is a choice, not a reflex: entries are gated by the
                 // driver's profile, and most corners are held on grip alone.
-                if (!canDrift || inAir || _driftCooldown > 0f || !_car.IsGrounded) return;
+                if (!canDrift || jumpAhead || _driftCooldown > 0f || !_car.IsGrounded) return;
                 if (Mathf.Abs(bend) < 42f) return;
                 // The chance is scaled per second through dt × 30. With driftUse 0.8, cornerSpeed
                 // 1.0 and dt 0.02, that is 48% per step.
-                if (Random.value > _t.driftUse * profile.cornerSpeed * dt * 30f) return;
+                if (Random.value > _traits.driftUse * profile.cornerSpeed * dt * 30f) return;
                 _input.handbrake = true;
                 steer = Mathf.Sign(bend) * Mathf.Max(0.7f, Mathf.Abs(steer));
                 _driftHold = 0f;
@@ -497,7 +498,7 @@ namespace MIBENIX.AI
 
             // The drift always ends after 6 s. A straight or reversing bend only ends it after at
             // least 0.5 s.
-            bool letGo = (straighten && _driftHold > 0.5f) || edgingOut || inAir || _driftHold > 6f;
+            bool letGo = (straighten && _driftHold > 0.5f) || edgingOut || jumpAhead || _driftHold > 6f;
             _input.handbrake = !letGo;
             // The cooldown stops the next entry for 0.8 s, so drifts cannot chain at once.
             if (letGo) _driftCooldown = 0.8f;
@@ -514,7 +515,7 @@ namespace MIBENIX.AI
             // Saving this turn for a boost is only worthwhile if one is actually
             // coming up, and only if they read enough to play the traffic - so a
             // character value, not everybody.
-            bool padSoon = (Sample(35f).flags & TrackFlag.Boost) != 0 && Random.value < _t.padSeek;
+            bool padSoon = (Sample(35f).flags & TrackFlag.Boost) != 0 && Random.value < _traits.padSeek;
 
             // 1) traffic ahead → flit across to the open side (player and AI alike)
             int hits = Physics.OverlapSphereNonAlloc(
@@ -569,7 +570,7 @@ namespace MIBENIX.AI
             {
                 // Part of the previous target is kept, so the overtake line does not snap between
                 // frames.
-                _lateralTarget = Mathf.Clamp(want * (0.5f + profile.aggression * 0.6f) * _t.avoidance
+                _lateralTarget = Mathf.Clamp(want * (0.5f + profile.aggression * 0.6f) * _traits.avoidance
                                              + _lateralTarget * 0.3f, -max, max);
                 StateLabel = "overtake";
             }
@@ -622,7 +623,7 @@ namespace MIBENIX.AI
             if (_mistakeTimer > 0f) return;
             // The mistake roll happens once per second, not every frame.
             _mistakeTimer = 1f;
-            if (Random.value < profile.mistakeChance * _t.mistakes)
+            if (Random.value < profile.mistakeChance * _traits.mistakes)
             {
                 steer += Random.Range(-0.35f, 0.35f);
                 _input.throttle *= 0.55f;

@@ -271,7 +271,7 @@ namespace MIBENIX.Race
                     totalTime = r.Finished ? r.FinishTime : r.TotalRaceTime,
                     bestLap = r.BestLapTime,
                     finished = r.Finished,
-                    driftScore = boost != null ? boost.CountBySource[0] : 0f, // slot 0 = drift
+                    driftScore = boost != null ? boost.CountBySource[(int)BoostSource.Drift] : 0f,
                 });
                 if (r == Player) RaceResults.PlayerPosition = r.Position;
             }

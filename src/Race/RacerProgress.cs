@@ -55,7 +55,7 @@ namespace MIBENIX.Race
         private readonly Queue<float> _recentResets = new Queue<float>();
         private TrackPosition _lastGood;
         private float _ghostTimer;
-        private UnityEngine.Collider[] _myColliders;
+        private Collider[] _myColliders;
         private float _progressMark;
         private float _noProgressTimer;
         private float _underTimer;
@@ -83,7 +83,7 @@ namespace MIBENIX.Race
         void Awake()
         {
             Car = GetComponent<ArcadeVehicleController>();
-            _myColliders = GetComponentsInChildren<UnityEngine.Collider>();
+            _myColliders = GetComponentsInChildren<Collider>();
         }
 
         public void BeginRace(int totalLaps)
@@ -250,12 +250,12 @@ namespace MIBENIX.Race
             // so depth cannot catch it.
             if (Where.valid && Car.IsGrounded)
             {
-                TrackRoute pick0 = Circuit.routes[Where.route];
+                TrackRoute route = Circuit.routes[Where.route];
                 // Counts as under the road when more than 2.2 m below the surface and within 2 m
                 // of the edge, but not over a gap.
                 bool under = Where.verticalOffset < -2.2f
-                          && Mathf.Abs(Where.lateral) < pick0.HalfWidth(Where.index) + 2f
-                          && !pick0.Has(Where.index, TrackFlag.Gap);
+                          && Mathf.Abs(Where.lateral) < route.HalfWidth(Where.index) + 2f
+                          && !route.Has(Where.index, TrackFlag.Gap);
                 _underTimer = under ? _underTimer + dt : 0f;
                 if (_underTimer > 1f) { _underTimer = 0f; Respawn("under road"); return; }
             }
@@ -402,7 +402,7 @@ namespace MIBENIX.Race
 
             // After a hazard near a jump, land past the gap; otherwise step back
             // off gaps, landings, takeoffs and merges, and off the ramp itself.
-            int past = (reason == "water" || reason == "lava" || reason == "fell" || reason == "under road") && reason != "fell" ? PastJumpAhead(pick, target.index) : -1;
+            int past = (reason == "water" || reason == "lava" || reason == "under road") ? PastJumpAhead(pick, target.index) : -1;
             if (past >= 0)
                 idx = past;
             else
@@ -447,11 +447,11 @@ namespace MIBENIX.Race
                 spawnPos = pick.Point(idx) + Vector3.up * 0.9f;
             }
 
-            float resumeKph = Mathf.Min(Car.SpeedMs, 50f) * 0.6f;
+            float resumeMs = Mathf.Min(Car.SpeedMs, 50f) * 0.6f;
             // Converts the route's km/h minimum to m/s with 5% extra. For example, 36 km/h becomes
             // 10.5.
-            float minSpeed  = pick.MinSpeed(idx) / 3.6f * 1.05f;
-            float resume    = Mathf.Max(resumeKph, minSpeed, 16f);
+            float minSpeed  = pick.MinSpeed(idx) / VehicleConfig.MsToKph * 1.05f;
+            float resume    = Mathf.Max(resumeMs, minSpeed, 16f);
             Car.Teleport(spawnPos, Quaternion.LookRotation(spawnFwd, Vector3.up), resume);
 
             // Located from scratch, because the spawn point can be on a different route than
@@ -482,7 +482,7 @@ namespace MIBENIX.Race
             BeginGhost();
 
             // Clear any powerup hazard at the spawn point.
-            foreach (UnityEngine.Collider hit in Physics.OverlapSphere(
+            foreach (Collider hit in Physics.OverlapSphere(
                 spawnPos, 6f, ~0, QueryTriggerInteraction.Collide))
             {
                 // Removes hazard objects within 6 m of the spawn so the car does not land on one.
@@ -531,14 +531,14 @@ namespace MIBENIX.Race
             EndGhost();
             _ghostTimer = ghostSeconds;
             // Awake may not have run yet, so the colliders are fetched here when missing.
-            if (_myColliders == null) _myColliders = GetComponentsInChildren<UnityEngine.Collider>();
+            if (_myColliders == null) _myColliders = GetComponentsInChildren<Collider>();
             foreach (ArcadeVehicleController racer in Slipstream.Cars)
             {
                 if (racer == null || racer == Car) continue;
-                foreach (UnityEngine.Collider other in racer.GetComponentsInChildren<UnityEngine.Collider>())
+                foreach (Collider other in racer.GetComponentsInChildren<Collider>())
                 {
                     if (other.isTrigger) continue;
-                    foreach (UnityEngine.Collider mine in _myColliders)
+                    foreach (Collider mine in _myColliders)
                     {
                         if (mine == null || mine.isTrigger) continue;
                         Physics.IgnoreCollision(mine, other, true);
@@ -548,7 +548,7 @@ namespace MIBENIX.Race
             }
         }
 
-        private readonly List<UnityEngine.Collider> _ghosted = new List<UnityEngine.Collider>();
+        private readonly List<Collider> _ghosted = new List<Collider>();
 
         void UpdateGhost(float dt)
         {
@@ -560,10 +560,10 @@ namespace MIBENIX.Race
         void EndGhost()
         {
             if (_myColliders == null) return;
-            foreach (UnityEngine.Collider c in _ghosted)
+            foreach (Collider c in _ghosted)
             {
                 if (c == null) continue;
-                foreach (UnityEngine.Collider mine in _myColliders)
+                foreach (Collider mine in _myColliders)
                 {
                     if (mine != null && !mine.isTrigger) Physics.IgnoreCollision(mine, c, false);
                 }

@@ -378,8 +378,8 @@ namespace MIBENIX.Race
                         {
                             // 30 squared metres is about 5.5 m, so a different route wins only
                             // when it is clearly closer than the one already being driven.
-                            const float benefit = 30f;
-                            score += benefit;
+                            const float routeChangeCost = 30f;
+                            score += routeChangeCost;
                         }
                     }
 
@@ -409,13 +409,12 @@ namespace MIBENIX.Race
                 if (s < bestScore) { bestScore = s; best.index = i; }
             }
 
-            TrackRoute won2 = routes[best.route];
-            best.mainDistance = won2.MainDistance(best.index);
+            best.mainDistance = won.MainDistance(best.index);
 
-            Vector3 e = pos - won2.points[best.index];
+            Vector3 e = pos - won.points[best.index];
             // Positive lateral is to the right of travel, since Right is Forward turned 90 degrees
             // clockwise seen from above.
-            best.lateral = Vector3.Dot(e, won2.Right(best.index));
+            best.lateral = Vector3.Dot(e, won.Right(best.index));
             best.verticalOffset = e.y;
 
             return best;
