@@ -60,7 +60,7 @@ namespace MIBENIX.UI
         private readonly List<MenuRow> _rows = new List<MenuRow>();
         private readonly List<SettingRow> _settings = new List<SettingRow>();
         private readonly Dictionary<string, StatBar> _stats = new Dictionary<string, StatBar>();
-        private readonly List<UnityEngine.UI.Image> _paintSwatches = new List<UnityEngine.UI.Image>();
+        private readonly List<Image> _paintSwatches = new List<Image>();
         /// <summary>
         /// Each inner list holds prefab indices into vehiclePrefabs, in sorted order. Its first
         /// element is the entry's default trim.
@@ -95,7 +95,7 @@ namespace MIBENIX.UI
         private Text _trimValue;
         private bool _sorted;
         private Text _paintLabel;
-        private UnityEngine.UI.Image _qrImage;
+        private Image _qrImage;
         private Text _phoneUrl, _phoneStatus;
         /// <summary>
         /// Holds the URL the current QR was drawn for. An empty start forces the first draw, a
@@ -204,7 +204,7 @@ namespace MIBENIX.UI
             _canvas = UiFactory.CreateCanvas("FrontEnd", 5);
             _canvas.transform.SetParent(transform, false);
             var root = _canvas.transform;
-            MenuBackdrop.Build(root, MIBENIX.UI.Ink.Cyan, MIBENIX.UI.Ink.Hazard, true);
+            MenuBackdrop.Build(root, Ink.Cyan, Ink.Hazard, true);
 
             // "FULL///" right on top of "BOOST", all leaning the same way.
             var tl = new Vector2(0, 1);
@@ -273,12 +273,12 @@ namespace MIBENIX.UI
             // Ordered most-used first.
             var rows = new[]
             {
-                ("QUICK RACE!", new System.Action(() => { SetSinglePlayer(); Show(Panel.CarSelect); }), MIBENIX.UI.Ink.Hazard),
-                ("VS MODE", new System.Action(() => { SetVersus(); Show(Panel.Versus); }), MIBENIX.UI.Ink.Cyan),
-                ("DRIFT MODE", new System.Action(() => { SetSinglePlayer(); QuickRaceConfig.FreeRoam = true; Show(Panel.CarSelect); }), MIBENIX.UI.Ink.Signal),
-                ("CAR SELECT", new System.Action(() => { SetSinglePlayer(); Show(Panel.CarSelect); }), MIBENIX.UI.Ink.Hazard),
-                ("OPTIONS", new System.Action(() => OptionsMenu.Open()), MIBENIX.UI.Ink.Cyan),
-                ("QUIT", new System.Action(Quit), MIBENIX.UI.Ink.Signal)
+                ("QUICK RACE!", new System.Action(() => { SetSinglePlayer(); Show(Panel.CarSelect); }), Ink.Hazard),
+                ("VS MODE", new System.Action(() => { SetVersus(); Show(Panel.Versus); }), Ink.Cyan),
+                ("DRIFT MODE", new System.Action(() => { SetSinglePlayer(); QuickRaceConfig.FreeRoam = true; Show(Panel.CarSelect); }), Ink.Signal),
+                ("CAR SELECT", new System.Action(() => { SetSinglePlayer(); Show(Panel.CarSelect); }), Ink.Hazard),
+                ("OPTIONS", new System.Action(() => OptionsMenu.Open()), Ink.Cyan),
+                ("QUIT", new System.Action(Quit), Ink.Signal)
             };
             for (int i = 0; i < rows.Length; i++)
             {
@@ -294,11 +294,11 @@ namespace MIBENIX.UI
         private void BuildSideInfo(Transform root)
         {
             // A statement, not a status feed — rotated to match the title stamp, not axis-aligned.
-            var sub = new Vector2(1, 0.5f);
+            var right = new Vector2(1, 0.5f);
             var l1 = Ink.Letter(Ink.Text(root, "Tagline1", "SAME ROADS.", Ink.Headline, 58, Ink.Paper,
-                TextAnchor.UpperRight, sub, sub, new Vector2(-60, 330), new Vector2(760, 70)), 3);
-            var l2 = Ink.Letter(Ink.Text(root, "Tagline2", "DIFFERENT ATTITUDE.", Ink.Headline, 58, MIBENIX.UI.Ink.Hazard,
-                TextAnchor.UpperRight, sub, sub, new Vector2(-60, 268), new Vector2(760, 70)), 3);
+                TextAnchor.UpperRight, right, right, new Vector2(-60, 330), new Vector2(760, 70)), 3);
+            var l2 = Ink.Letter(Ink.Text(root, "Tagline2", "DIFFERENT ATTITUDE.", Ink.Headline, 58, Ink.Hazard,
+                TextAnchor.UpperRight, right, right, new Vector2(-60, 268), new Vector2(760, 70)), 3);
             l1.rectTransform.localRotation = l2.rectTransform.localRotation = Quaternion.Euler(0f, 0f, -3f);
         }
 
@@ -307,7 +307,7 @@ namespace MIBENIX.UI
             // "The Tracks" label above the track cards.
             var bl = new Vector2(0, 0);
             var c = new Vector2(0.5f, 0.5f);
-            var feat = Ink.Letter(Ink.Text(root, "FeaturedLabel", "THE TRACKS", Ink.Headline, 30, MIBENIX.UI.Ink.Hazard,
+            Ink.Letter(Ink.Text(root, "FeaturedLabel", "THE TRACKS", Ink.Headline, 30, Ink.Hazard,
                 TextAnchor.LowerLeft, bl, bl, new Vector2(64, 232), new Vector2(300, 36)), 2);
 
             var tracks = TrackCatalog.All.ToArray();
@@ -327,7 +327,7 @@ namespace MIBENIX.UI
                 float y = 62 + (rows - 1 - row) * 82;
                 bool real = i < tracks.Length;
                 var box = Ink.Panel(root, "Card" + i, bl, bl, new Vector2(x, y), new Vector2(cellW, 72),
-                    real ? MIBENIX.UI.Ink.Paper : new Color(0.12f, 0.13f, 0.16f, 0.95f),
+                    real ? Ink.Paper : new Color(0.12f, 0.13f, 0.16f, 0.95f),
                     false, border: 4f, shadow: 5, halftone: true);
                 // Cards lean one way and then the other along the row; ~1.2 degrees reads
                 // deliberate rather than like the layout is falling over.
@@ -373,13 +373,12 @@ namespace MIBENIX.UI
         {
             var rt = MakePanel(root, Panel.CarSelect);
             var c = new Vector2(0.5f, 0.5f);
-            var left = new Vector2(0, 0.5f);
             Header(rt, "CsHead", "PICK YOUR RIDE", new Vector2(-880, 262));
 
             BuildEntries();
             var models = new List<(string top, string sub)>();
             for (int i = 0; i < _entries.Count; i++) models.Add(EntryLabel(i));
-            _carousel = new CarCarousel(rt, "Garage", new Vector2(0, -318), 1780, MIBENIX.UI.Ink.Hazard,
+            _carousel = new CarCarousel(rt, "Garage", new Vector2(0, -318), 1780, Ink.Hazard,
                 models, visible: 7);
             // The carousel index is an entry, not a prefab. PickFor turns it into the remembered
             // trim before the car is rebuilt.
@@ -399,26 +398,26 @@ namespace MIBENIX.UI
             _carName = Ink.Text(rowsRt, "CarName", "MIBENIX 2.5T", Ink.Headline, 64, Ink.Black,
                 TextAnchor.MiddleLeft, L, L, new Vector2(30, 206), new Vector2(600, 72));
             var tag = Ink.Panel(rowsRt, "TagBox", L, L, new Vector2(30, 150), new Vector2(540, 34),
-                MIBENIX.UI.Ink.Hazard, border: 3f, shadow: 4);
+                Ink.Hazard, border: 3f, shadow: 4);
             _carTagline = Ink.Text(tag.root, "CarTag", "", Ink.Body, 21, Ink.Black,
                 TextAnchor.MiddleLeft, L, L, new Vector2(12, 0), new Vector2(520, 34));
             _carDesc = Ink.Text(rowsRt, "CarDesc", "", Ink.Body, 21, Ink.Steel,
                 TextAnchor.MiddleLeft, L, L, new Vector2(32, 108), new Vector2(600, 28));
 
             string[] statKeys = { "SPEED", "ACCELERATION", "GRIP", "DRIFT", "BOOST", "WEIGHT" };
-            var statColors = new[] { MIBENIX.UI.Ink.Hazard, MIBENIX.UI.Ink.Signal, MIBENIX.UI.Ink.Hazard, MIBENIX.UI.Ink.Cyan, MIBENIX.UI.Ink.Hazard, MIBENIX.UI.Ink.Signal };
+            var statColors = new[] { Ink.Hazard, Ink.Signal, Ink.Hazard, Ink.Cyan, Ink.Hazard, Ink.Signal };
             for (int i = 0; i < statKeys.Length; i++)
                 _stats[statKeys[i]] = new StatBar(rowsRt, statKeys[i], new Vector2(-270, 62 - i * 38), 280, statColors[i]);
 
             _paintLabel = Ink.Text(rowsRt, "PaintLabel", "PAINT", Ink.Headline, 30, Ink.Black,
                 TextAnchor.MiddleLeft, L, L, new Vector2(30, -196), new Vector2(200, 36));
             _paintSwatches.Clear();
-            for (int c2 = 0; c2 < Paints.Length; c2++)
+            for (int i = 0; i < Paints.Length; i++)
             {
                 // The loop variable is copied, so each swatch's click keeps its own index.
-                int captured = c2;
-                var sw = Ink.Panel(rowsRt, "Swatch" + c2, L, L, new Vector2(150 + c2 * 70, -196),
-                    new Vector2(50, 40), Paints[c2].color, false, 3f, 4f, false);
+                int captured = i;
+                var sw = Ink.Panel(rowsRt, "Swatch" + i, L, L, new Vector2(150 + i * 70, -196),
+                    new Vector2(50, 40), Paints[i].color, false, 3f, 4f, false);
                 _paintSwatches.Add(sw.fill);
                 var click = sw.fill.gameObject.AddComponent<MenuButtonProxy>();
                 click.onClick = () => { _paintIndex = captured; ApplyPaint(); };
@@ -513,7 +512,7 @@ namespace MIBENIX.UI
         {
             var c = new Vector2(0.5f, 0.5f);
             _trimTab = Ink.Panel(rt, "TrimTab", c, c, new Vector2(700, 346), new Vector2(420, 52),
-                MIBENIX.UI.Ink.Hazard, true, 4f, 6f, false);
+                Ink.Hazard, true, 4f, 6f, false);
             _trimTab.root.localRotation = Quaternion.Euler(0, 0, -1);
             var rowsRt = _trimTab.root;
             var L = new Vector2(0, 0.5f);
@@ -531,7 +530,7 @@ namespace MIBENIX.UI
                 Ink.Black, sprite: Ink.Triangle());
             foreach (var (zone, dir) in new[] { (left, -1), (right, 1) })
             {
-                var img = zone.GetComponent<UnityEngine.UI.Image>();
+                var img = zone.GetComponent<Image>();
                 img.raycastTarget = true;
                 // The hit area is enlarged to 40×40 around the 26×26 triangle.
                 zone.sizeDelta = new Vector2(40, 40);   // click area past the glyph
@@ -619,7 +618,6 @@ namespace MIBENIX.UI
         private void BuildSettingsPanel(Transform root)
         {
             var rt = MakePanel(root, Panel.Settings);
-            var c = new Vector2(0.5f, 0.5f);
 
             Header(rt, "SetHead", "RACE SETTINGS", new Vector2(-880, 262));
             Caption(rt, "SetSub", "SET IT UP, THEN FLOOR IT.", new Vector2(-872, 200), 360, Ink.Paper);
@@ -628,7 +626,7 @@ namespace MIBENIX.UI
             var rowSize = new Vector2(600, 58);
             float top = 130, step = 68;
             float x = -560;
-            var track = SettingRow.Create(rt, "TRACK", new Vector2(x, top), rowSize, MIBENIX.UI.Ink.Hazard);
+            var track = SettingRow.Create(rt, "TRACK", new Vector2(x, top), rowSize, Ink.Hazard);
             track.onStepDir = d =>
             {
                 var all = TrackCatalog.All;
@@ -641,11 +639,11 @@ namespace MIBENIX.UI
             };
             _settingRows.Add(track);
 
-            var catchUp = SettingRow.Create(rt, "AI CATCH-UP", new Vector2(x, top - step), rowSize, MIBENIX.UI.Ink.Hazard);
+            var catchUp = SettingRow.Create(rt, "AI CATCH-UP", new Vector2(x, top - step), rowSize, Ink.Hazard);
             catchUp.onStepDir = _ => { QuickRaceConfig.CatchUpEnabled = !QuickRaceConfig.CatchUpEnabled; RefreshSettings(); };
             _settingRows.Add(catchUp);
 
-            var opponents = SettingRow.Create(rt, "OPPONENTS", new Vector2(x, top - step * 2), rowSize, MIBENIX.UI.Ink.Hazard);
+            var opponents = SettingRow.Create(rt, "OPPONENTS", new Vector2(x, top - step * 2), rowSize, Ink.Hazard);
             opponents.onStepDir = d =>
             {
                 // Wraps past the ends, for example 7 + 1 goes back to 1 for one player. Versus
@@ -658,7 +656,7 @@ namespace MIBENIX.UI
             };
             _settingRows.Add(opponents);
 
-            var laps = SettingRow.Create(rt, "LAPS", new Vector2(x, top - step * 3), rowSize, MIBENIX.UI.Ink.Hazard);
+            var laps = SettingRow.Create(rt, "LAPS", new Vector2(x, top - step * 3), rowSize, Ink.Hazard);
             laps.onStepDir = d =>
             {
                 int v = QuickRaceConfig.LapCount + d;
@@ -668,7 +666,7 @@ namespace MIBENIX.UI
             };
             _settingRows.Add(laps);
 
-            var diff = SettingRow.Create(rt, "DIFFICULTY", new Vector2(x, top - step * 4), rowSize, MIBENIX.UI.Ink.Hazard);
+            var diff = SettingRow.Create(rt, "DIFFICULTY", new Vector2(x, top - step * 4), rowSize, Ink.Hazard);
             diff.onStepDir = d =>
             {
                 // Adding 4 before the modulo keeps it non-negative when stepping back from 0. The
@@ -678,12 +676,12 @@ namespace MIBENIX.UI
             };
             _settingRows.Add(diff);
 
-            var power = SettingRow.Create(rt, "POWER-UPS", new Vector2(x, top - step * 5), rowSize, MIBENIX.UI.Ink.Hazard);
+            var power = SettingRow.Create(rt, "POWER-UPS", new Vector2(x, top - step * 5), rowSize, Ink.Hazard);
             power.onStepDir = _ => { QuickRaceConfig.PowerupsEnabled = !QuickRaceConfig.PowerupsEnabled; RefreshSettings(); };
             _settingRows.Add(power);
 
             var start = MenuButton.Create(rt, "START RACE!", new Vector2(x, top - step * 6 - 34), new Vector2(600, 84),
-                MIBENIX.UI.Ink.Signal, 40);
+                Ink.Signal, 40);
             start.onClick = StartRace;
             // Always lit, so START reads as the action even while a row has the cursor.
             start.SetAlwaysHot();
@@ -782,7 +780,7 @@ namespace MIBENIX.UI
         {
             var rt = MakePanel(root, Panel.Versus);
             Header(rt, "VsHead", "VS MODE", new Vector2(-880, 262));
-            Caption(rt, "VsSub", "TWO PLAYERS. ONE SCREEN. NO MERCY.", new Vector2(-872, 200), 440, MIBENIX.UI.Ink.Cyan);
+            Caption(rt, "VsSub", "TWO PLAYERS. ONE SCREEN. NO MERCY.", new Vector2(-872, 200), 440, Ink.Cyan);
 
             BuildEntries();
             var models = new List<(string top, string sub)>();
@@ -797,7 +795,7 @@ namespace MIBENIX.UI
             // Race settings are not two-player things (one track, one number of laps),
             // so they get a button rather than two columns arguing over a single value.
             var settings = MenuButton.Create(rt, "RACE SETTINGS  >", new Vector2(-720, 120),
-                new Vector2(400, 64), MIBENIX.UI.Ink.Signal, 30);
+                new Vector2(400, 64), Ink.Signal, 30);
             settings.onClick = () => Show(Panel.Settings);
             settings.SetAlwaysHot();
 
@@ -810,7 +808,7 @@ namespace MIBENIX.UI
         {
             bool p2 = side.player == 1;
             float cx = p2 ? 478 : -478;            // near-centre, on each player's own half
-            var color = p2 ? MIBENIX.UI.Ink.Cyan : MIBENIX.UI.Ink.Hazard;
+            var color = p2 ? Ink.Cyan : Ink.Hazard;
 
             // Carousel plus a strip, matching the single-player layout without the stats card.
             side.carousel = new CarCarousel(rt, p2 ? "P2Garage" : "P1Garage", new Vector2(cx, -300),
@@ -820,7 +818,7 @@ namespace MIBENIX.UI
 
             // One strip per player: who they are, what they've picked, how they steer.
             var bar = Ink.Panel(rt, (p2 ? "P2" : "P1") + "Strip", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
-                new Vector2(cx, -196), new Vector2(820, 70), MIBENIX.UI.Ink.Night, true, 4f, 6f, false);
+                new Vector2(cx, -196), new Vector2(820, 70), Ink.Night, true, 4f, 6f, false);
             var tag = Ink.Panel(bar.root, "Tag", new Vector2(0, 0.5f), new Vector2(0.5f, 0.5f),
                 new Vector2(46, 0), new Vector2(76, 54), color, true, 3f, 3f, false);
             Ink.Text(tag.root, "T", p2 ? "P2" : "P1", Ink.Headline, 40, Ink.Black, TextAnchor.MiddleCenter,
@@ -1042,23 +1040,23 @@ namespace MIBENIX.UI
             int dir = 0, cycle = 0;
             bool toggle = false;
 
-            bool P(UnityEngine.InputSystem.Controls.KeyControl k) => k != null && k.wasPressedThisFrame;
+            bool Pressed(UnityEngine.InputSystem.Controls.KeyControl k) => k != null && k.wasPressedThisFrame;
             var kb = UnityEngine.InputSystem.Keyboard.current;
             if (kb != null && (sc == ControlScheme.KeyboardLeft || sc == ControlScheme.Keyboard))
             {
-                if (P(kb.aKey)) dir = -1;
-                if (P(kb.dKey)) dir = 1;
-                if (P(kb.wKey)) cycle = 1;
-                if (P(kb.sKey)) cycle = -1;
-                toggle |= P(kb.spaceKey);
+                if (Pressed(kb.aKey)) dir = -1;
+                if (Pressed(kb.dKey)) dir = 1;
+                if (Pressed(kb.wKey)) cycle = 1;
+                if (Pressed(kb.sKey)) cycle = -1;
+                toggle |= Pressed(kb.spaceKey);
             }
             if (kb != null && (sc == ControlScheme.KeyboardRight || sc == ControlScheme.Keyboard))
             {
-                if (P(kb.leftArrowKey)) dir = -1;
-                if (P(kb.rightArrowKey)) dir = 1;
-                if (P(kb.upArrowKey)) cycle = 1;
-                if (P(kb.downArrowKey)) cycle = -1;
-                toggle |= P(kb.enterKey) || P(kb.rightShiftKey) || P(kb.numpadEnterKey);
+                if (Pressed(kb.leftArrowKey)) dir = -1;
+                if (Pressed(kb.rightArrowKey)) dir = 1;
+                if (Pressed(kb.upArrowKey)) cycle = 1;
+                if (Pressed(kb.downArrowKey)) cycle = -1;
+                toggle |= Pressed(kb.enterKey) || Pressed(kb.rightShiftKey) || Pressed(kb.numpadEnterKey);
             }
             if (sc == ControlScheme.Gamepad1 || sc == ControlScheme.Gamepad2)
             {
@@ -1269,7 +1267,7 @@ namespace MIBENIX.UI
             _cardTitle = Ink.Text(r, "TrackTitle", "", Ink.Headline, 76, Ink.Black, TextAnchor.MiddleLeft,
                 L, L, new Vector2(30, 220), new Vector2(420, 86));
             // A stamp, not a label.
-            var sub = Ink.Panel(r, "SubBox", L, L, new Vector2(30, 162), new Vector2(340, 34), MIBENIX.UI.Ink.Hazard,
+            var sub = Ink.Panel(r, "SubBox", L, L, new Vector2(30, 162), new Vector2(340, 34), Ink.Hazard,
                 border: 3f, shadow: 4);
             _cardSubtitle = Ink.Text(sub.root, "TrackSubtitle", "", Ink.Body, 21, Ink.Black,
                 TextAnchor.MiddleCenter, c, c, Vector2.zero, new Vector2(340, 34));
@@ -1569,7 +1567,7 @@ namespace MIBENIX.UI
             {
                 // The camera target is an offset from the home position captured in CacheCamera,
                 // never from the current position. Switching panels therefore never drifts it.
-                var cam = _camHome + (_panel == Panel.CarSelect ? _cam.transform.right * carSelectCameraShift
+                var camTarget = _camHome + (_panel == Panel.CarSelect ? _cam.transform.right * carSelectCameraShift
                     : vs ? _cam.transform.right * 2.1f : Vector3.zero);
                 // The base FOV is captured on the first frame the camera is used. FitStage skips
                 // scaling the backdrop until this is set.
@@ -1598,7 +1596,7 @@ namespace MIBENIX.UI
                 FitStage(vs, hideBand: vs || _panel == Panel.CarSelect);
                 // The smoothing uses unscaled time, so the camera still glides with time scale at
                 // zero.
-                _cam.transform.position = Vector3.SmoothDamp(_cam.transform.position, cam, ref _camVel,
+                _cam.transform.position = Vector3.SmoothDamp(_cam.transform.position, camTarget, ref _camVel,
                     0.22f, float.PositiveInfinity, Time.unscaledDeltaTime);
             }
 

@@ -161,8 +161,8 @@ namespace MIBENIX.UI
         /// A burst/star: a ring of jittered spokes, like the explosion backing on the
         /// HUD tiles. Anchored at a point rather than a rect, since it is about
         /// attention, not layout.
-        public static System.ValueTuple<Image, Image> Burst(Transform parent, string name, Vector2 anchor, Vector2 pos,
-                                                            float size, Color colour)
+        public static (Image, Image) Burst(Transform parent, string name, Vector2 anchor, Vector2 pos,
+                                           float size, Color colour)
         {
             var c = new Vector2(0.5f, 0.5f);
             // The rim is 8% larger and is created first, so it shows as a black edge behind the
