@@ -110,7 +110,7 @@ namespace MIBENIX.Powerups
             _audio.spatialBlend = 0f; _audio.playOnAwake = false;
         }
 
-        // ---- Public API (called from GivePowerup) ----------------------------
+        // ---- Public API (called from PowerupSpecials.Use) --------------------
 
         public void StartLowGravity(float seconds, float scale)
         {

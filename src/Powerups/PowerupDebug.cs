@@ -112,7 +112,7 @@ namespace MIBENIX.Powerups
                     var cars = FindObjectsByType<PowerupSystem>(FindObjectsSortMode.None);
                     for (int i = 0; i < cars.Length; i++)
                         Give(cars[i], k, UnityEngine.Random.value < 0.35f
-                            ? true : cars[i] == _player);
+                            || cars[i] == _player);
                 }
                 else Give(_player, k, true);
             }

@@ -205,8 +205,8 @@ namespace MIBENIX.Powerups
                 float start = target.Where.mainDistance + back;
                 // Spread them over the lanes (not just the centreline) so a
                 // racer hits the wall of cars instead of threading through.
-                float[] lanez = { -0.5f, 0.45f, 0f, -0.2f, 0.55f };
-                int lastz = Random.Range(0, lanez.Length);
+                float[] lanes = { -0.5f, 0.45f, 0f, -0.2f, 0.55f };
+                int laneStart = Random.Range(0, lanes.Length);
                 for (int i = 0; i < perTarget; i++)
                 {
                     float d = start + i * Random.Range(13f, 20f);
@@ -217,7 +217,7 @@ namespace MIBENIX.Powerups
                     // Lanes are walked from a random start so each target's column of cars steps
                     // across the road; the values are fractions of the half width, right side
                     // positive.
-                    float lane = lanez[(lastz + i) % lanez.Length];
+                    float lane = lanes[(laneStart + i) % lanes.Length];
                     // Never stack two of them in the same place (they'd land in one heap).
                     Vector3 at = route.Point(idx) + route.Right(idx) * lane * route.HalfWidth(idx);
                     bool dup = false;
@@ -510,7 +510,7 @@ namespace MIBENIX.Powerups
                 // The 900 cap and the range test overlap; a racer must be more than 5 and less
                 // than both 900 and range ahead, so range only narrows the window when it is under
                 // 900.
-                if (ahead > 5f && ahead < 900f && r.TotalProgress - me.TotalProgress < range)
+                if (ahead > 5f && ahead < 900f && ahead < range)
                     list.Add(r);
             }
             return list;

@@ -33,8 +33,8 @@ namespace MIBENIX.Powerups
 
         void Build()
         {
-            var cur = Resources.Load<Material>("FX/Slick");
-            _mat = cur != null ? new Material(cur) : null;
+            var template = Resources.Load<Material>("FX/Slick");
+            _mat = template != null ? new Material(template) : null;
 
             // One lobe shape for the whole puddle, so a spin doesn't reveal straight
             // edges. The sines are slow relative to 40 spokes, so it stays round — but

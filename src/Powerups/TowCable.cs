@@ -38,11 +38,11 @@ namespace MIBENIX.Powerups
 
             // A bright additive core over a dark base line, so the cable reads against
             // both bright and dark backgrounds.
-            var shininess   = Resources.Load<Material>("FX/Line_Add") ?? Resources.Load<Material>("FX/Particle_Add");
-            var basePaint   = Resources.Load<Material>("FX/Skid_Alpha") ?? Resources.Load<Material>("FX/Particle_Alpha");
-            _outline = Line("CableInk", basePaint,  new Color(0.04f, 0.03f, 0.04f, 1f), 0.42f);
+            var add     = Resources.Load<Material>("FX/Line_Add") ?? Resources.Load<Material>("FX/Particle_Add");
+            var alpha   = Resources.Load<Material>("FX/Skid_Alpha") ?? Resources.Load<Material>("FX/Particle_Alpha");
+            _outline = Line("CableInk", alpha, new Color(0.04f, 0.03f, 0.04f, 1f), 0.42f);
             // Colour above 1 lets an HDR bloom pass make the core glow.
-            _cable   = Line("Cable", shininess, new Color(1.6f, 1.2f, 0.35f, 1f), 0.24f);
+            _cable   = Line("Cable", add, new Color(1.6f, 1.2f, 0.35f, 1f), 0.24f);
             _car.GetComponent<VehicleAudio>()?.PlayOneShot(
                 ProceduralAudio.CreateSweep("hook", 300f, 1400f, 0.25f), 0.7f);
         }
@@ -94,9 +94,9 @@ namespace MIBENIX.Powerups
 
             // Top-up, not taut rope: once the gap is closing fast enough the line is
             // slack and no longer pulls.
-            float relDir = Vector3.Dot(_car.Body.linearVelocity - _target.Body.linearVelocity, dir);
+            float closingSpeed = Vector3.Dot(_car.Body.linearVelocity - _target.Body.linearVelocity, dir);
             // Once the car already closes at 17 m/s or more the pull stops.
-            if (relDir < 17f)
+            if (closingSpeed < 17f)
                 _car.Body.AddForce(new Vector3(dir.x, dir.y * 0.3f, dir.z) * _pull * (0.6f + 0.6f * build), ForceMode.Acceleration);
 
             // A light drag back on the hooked car.
@@ -116,9 +116,9 @@ namespace MIBENIX.Powerups
             float form = _latched ? 1f : Mathf.Clamp01(_t / HookSeconds);
             b = Vector3.Lerp(a, b, form);
 
-            float slack = _latched ? Mathf.Clamp01((_t - HookSeconds) / 1.2f) : 0f;
+            float tension = _latched ? Mathf.Clamp01((_t - HookSeconds) / 1.2f) : 0f;
             // Sag shrinks as the tension builds.
-            float sag = Mathf.Lerp(1.4f, 0.1f, slack) * form;
+            float sag = Mathf.Lerp(1.4f, 0.1f, tension) * form;
 
             // Parabola: sag is deepest at t=0.5, where 4t(1−t) is 1, so the dip equals sag.
             Vector3 Pt(float t) => Vector3.Lerp(a, b, t) + Vector3.down * sag * 4f * t * (1f - t);
@@ -127,16 +127,16 @@ namespace MIBENIX.Powerups
                 float t = i / (float)(Points - 1);
                 var p = Pt(t);
                 // It whips when it's taut — only a few centimetres.
-                p += Vector3.up * Mathf.Sin(t * Mathf.PI * 6f + Time.time * 40f) * 0.05f * slack;
+                p += Vector3.up * Mathf.Sin(t * Mathf.PI * 6f + Time.time * 40f) * 0.05f * tension;
                 _outline.SetPosition(i, p);
                 _cable.SetPosition(i, p);
             }
 
             // Tension reads in the line itself: it thins and heats as it straightens.
-            _outline.widthMultiplier = Mathf.Lerp(0.8f, 0.5f, slack);
-            _cable.widthMultiplier = Mathf.Lerp(0.45f, 0.28f, slack);
+            _outline.widthMultiplier = Mathf.Lerp(0.8f, 0.5f, tension);
+            _cable.widthMultiplier = Mathf.Lerp(0.45f, 0.28f, tension);
             _cable.startColor = _cable.endColor =
-                Color.Lerp(new Color(1.6f, 1.2f, 0.35f), new Color(3f, 2.4f, 1f), slack);
+                Color.Lerp(new Color(1.6f, 1.2f, 0.35f), new Color(3f, 2.4f, 1f), tension);
         }
 
         void End(bool slingshot)

@@ -73,15 +73,15 @@ namespace MIBENIX.Powerups
             goal.Normalize();
 
             var v = _rb.linearVelocity;
-            var lat = new Vector3(v.x, 0, v.z);
+            var flat = new Vector3(v.x, 0, v.z);
             var want = goal * _speed * (0.85f + 0.15f * Mathf.Sin(_age * 0.8f + _weavePhase));
             // Velocity eases toward the wanted speed by at most 9 m/s each second, so hits are not
             // undone instantly.
-            lat = Vector3.MoveTowards(lat, want, 9f * dt);
-            _rb.linearVelocity = new Vector3(lat.x, v.y, lat.z);
+            flat = Vector3.MoveTowards(flat, want, 9f * dt);
+            _rb.linearVelocity = new Vector3(flat.x, v.y, flat.z);
 
             // Nose follows the velocity, or the line when nearly stopped.
-            var face = Quaternion.LookRotation(lat.sqrMagnitude > 1f ? lat : goal, Vector3.up);
+            var face = Quaternion.LookRotation(flat.sqrMagnitude > 1f ? flat : goal, Vector3.up);
             _rb.MoveRotation(Quaternion.Slerp(_rb.rotation, face, 6f * dt));
             _rb.angularVelocity *= 0.9f;
         }
