@@ -191,7 +191,7 @@ namespace MIBENIX.AudioSystems
             incoming.clip = clip; incoming.volume = 0f; incoming.Play();
             // -s60musicseek: jump the track to 6 s from the end — handy for reviewing
             // the track-change crossfade without waiting out the whole track.
-            if (System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-s60musicseek") >= 0
+            if (Array.IndexOf(Environment.GetCommandLineArgs(), "-s60musicseek") >= 0
                 && clip.length > 8f) incoming.time = clip.length - 6f;
             bool first = Current == null;
             _active = incoming; _fadeT = first ? 1.1f : 0f; // first track fades in over 1.1s
@@ -226,7 +226,7 @@ namespace MIBENIX.AudioSystems
             }
             var g = _groups[_bag[0]]; _bag.RemoveAt(0);
             // Never empty, since g was collected from _tracks itself.
-            var pool = System.Array.FindAll(_tracks, t => t.group == g);
+            var pool = Array.FindAll(_tracks, t => t.group == g);
             return pool[UnityEngine.Random.Range(0, pool.Length)];
         }
     }

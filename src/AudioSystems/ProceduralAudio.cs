@@ -245,16 +245,16 @@ namespace MIBENIX.AudioSystems
         {
             int n = Mathf.RoundToInt(SampleRate * duration);
             var data = new float[n];
-            float prev = 0f, low = 0f;
+            float high = 0f, low = 0f;
             for (int i = 0; i < n; i++)
             {
                 float x = UnityEngine.Random.value * 2f - 1f;
                 // x minus its own heavy low-pass keeps only the high content.
                 low = Mathf.Lerp(low, x, 0.05f);
-                prev = x - low; // high-passed friction texture
+                high = x - low; // high-passed friction texture
                 // About 1.2% of samples get a random spike for grit.
                 float grit = (UnityEngine.Random.value > 0.988f ? UnityEngine.Random.value * 2f - 1f : 0f);
-                data[i] = Mathf.Clamp(prev * 0.55f + grit * 0.8f, -1f, 1f);
+                data[i] = Mathf.Clamp(high * 0.55f + grit * 0.8f, -1f, 1f);
             }
             data = CrossfadeLoop(data, 800);
             var clip = AudioClip.Create(name, data.Length, 1, SampleRate, false);

@@ -47,7 +47,7 @@ namespace MIBENIX.AudioSystems
             Build();
         }
 
-        AudioClip _clipSpool;
+        AudioClip _clipWhoosh;
         AudioClip _clipBlowOff;
         AudioClip _clipLift;
         AudioClip _clipImpact;
@@ -82,7 +82,7 @@ namespace MIBENIX.AudioSystems
                 _car.OnVehicleCollision += HandleCollision;
                 _car.OnHardLanding += HandleLanding;
             }
-            _clipSpool = ProceduralAudio.CreateBoostWhoosh("BoostWhoosh", 0.6f);
+            _clipWhoosh = ProceduralAudio.CreateBoostWhoosh("BoostWhoosh", 0.6f);
             _clipBlowOff = ProceduralAudio.CreateBlowOff("BlowOff", 0.42f);
             _clipLift = ProceduralAudio.CreateBlowOff("Lift", 0.42f);
             _clipImpact = ProceduralAudio.CreateImpact("Impact", 0.22f, 120f);
@@ -115,7 +115,7 @@ namespace MIBENIX.AudioSystems
                 return;
             }
             _lastBoostCue = Time.time;
-            PlayOneShot(_clipSpool, turboVolume * Mathf.Lerp(0.55f, 0.85f, strength));
+            PlayOneShot(_clipWhoosh, turboVolume * Mathf.Lerp(0.55f, 0.85f, strength));
         }
 
         void HandleDriftStage(int stage)

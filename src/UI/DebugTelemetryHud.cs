@@ -80,7 +80,7 @@ namespace MIBENIX.UI
 
             GUILayout.BeginArea(new Rect(8, 8, 310, 560), GUIContent.none, _box);
             GUILayout.Label("FULL BOOST — TELEMETRY (F1)", _header);
-            GUILayout.Label($"FPS  <b>{_fps:0}</b>   " + "physics " + $"{1f / Time.fixedDeltaTime:0} Hz", _label);
+            GUILayout.Label($"FPS  <b>{_fps:0}</b>   physics {1f / Time.fixedDeltaTime:0} Hz", _label);
             // EndArea must still be called on this early return, or the BeginArea/EndArea pairing
             // breaks.
             if (target == null) { GUILayout.Label("<color=#ff8080>no vehicle in scene</color>", _label); GUILayout.EndArea(); return; }

@@ -19,9 +19,9 @@ namespace MIBENIX.UI
             // Sort order 200 keeps the readout above the HUD canvas, which uses 20.
             Canvas c = UiFactory.CreateCanvas("FpsCanvas", 200);
             c.transform.SetParent(transform, false);
-            var pos = new Vector2(1f, 1f);
+            var topRight = new Vector2(1f, 1f);
             _text = Ink.Letter(Ink.Text(c.transform, "Fps", "", Ink.Numbers, 26, Ink.Hazard,
-                TextAnchor.UpperRight, pos, pos, new Vector2(-12f, -6f), new Vector2(160f, 32f)), 2f);
+                TextAnchor.UpperRight, topRight, topRight, new Vector2(-12f, -6f), new Vector2(160f, 32f)), 2f);
         }
 
         void Update()

@@ -332,7 +332,7 @@ namespace MIBENIX.UI
     {
         // { totalCodewords, eccCodewordsPerBlock, blocks, dataCodewordsPerBlock }
         // for level M, indexed by version.
-        static readonly (int total, int k, int blocks, int blockSize)[] M =
+        static readonly (int total, int ecc, int blocks, int blockSize)[] M =
         {
             default,
             (26, 10, 1, 16), (44, 16, 1, 28), (70, 26, 1, 44), (100, 18, 2, 32),
@@ -366,7 +366,7 @@ namespace MIBENIX.UI
 
             int dataCap = M[ver].blocks * M[ver].blockSize;
             // Bit stream: mode indicator, length, payload, terminator, padding.
-            var bits = new System.Collections.Generic.List<bool>();
+            var bits = new List<bool>();
             void put(int v, int n) { for (int i = n - 1; i >= 0; i--) bits.Add(((v >> i) & 1) != 0); }
             put(0b0100, 4);
             // The byte-mode length field is eight bits for versions 1 to 9, so the version cap of
@@ -378,7 +378,7 @@ namespace MIBENIX.UI
             put(0, System.Math.Min(4, dataCap * 8 - bits.Count));
             while (bits.Count % 8 != 0) bits.Add(false);
 
-            var stream = new System.Collections.Generic.List<byte>();
+            var stream = new List<byte>();
             for (int i = 0; i < bits.Count; i += 8)
             {
                 int v = 0;
@@ -391,9 +391,9 @@ namespace MIBENIX.UI
                 stream.Add(pad ? (byte)0xEC : (byte)0x11);
 
             // Reed-Solomon per block, then interleave data then checks.
-            var blocksData = new System.Collections.Generic.List<byte[]>();
-            var blocksEcc = new System.Collections.Generic.List<byte[]>();
-            byte[] gen = Generator(M[ver].k);
+            var blocksData = new List<byte[]>();
+            var blocksEcc = new List<byte[]>();
+            byte[] gen = Generator(M[ver].ecc);
             int bs = M[ver].blockSize;
             for (int b = 0; b < M[ver].blocks; b++)
             {
@@ -401,12 +401,12 @@ namespace MIBENIX.UI
                 blocksData.Add(d);
                 blocksEcc.Add(Remainder(d, gen));
             }
-            var interleaved = new System.Collections.Generic.List<byte>();
+            var interleaved = new List<byte>();
             // Every block at level M for versions 1 to 6 has the same data length, so a single
             // column-wise pass interleaves them with no short-block handling.
             for (int i = 0; i < bs; i++)
                 foreach (var d in blocksData) interleaved.Add(d[i]);
-            for (int i = 0; i < M[ver].k; i++)
+            for (int i = 0; i < M[ver].ecc; i++)
                 foreach (var e in blocksEcc) interleaved.Add(e[i]);
 
             // Side length grows by four modules per version: version 1 is 21x21 and version 6 is
@@ -587,7 +587,7 @@ namespace MIBENIX.UI
             Set(g, r, n - 8, 8, true);
         }
 
-        static void PlaceData(bool[,] g, bool[,] r, System.Collections.Generic.List<byte> stream)
+        static void PlaceData(bool[,] g, bool[,] r, List<byte> stream)
         {
             int n = g.GetLength(0);
             int bit = 0, total = stream.Count * 8;
