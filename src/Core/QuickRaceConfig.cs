@@ -52,7 +52,7 @@ namespace MIBENIX.Core
         /// <summary>The 2nd player's own car.</summary>
         public static string P2VehicleAssetName = "MIBENIX_R";
         /// <summary>Total racers on the grid = opponents + the human player(s).</summary>
-        public static int TotalRacers => OpponentCount + (PlayerCount);
+        public static int TotalRacers => OpponentCount + PlayerCount;
         /// <summary>True when this is a 2-player race.</summary>
         public static bool Versus => PlayerCount >= 2;
 

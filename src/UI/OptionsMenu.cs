@@ -100,9 +100,9 @@ namespace MIBENIX.UI
                 d => GameSettings.ApplyPreset((GameSettings.Preset)Wrap((int)GameSettings.QualityPreset + d, 5)));
             Add("RENDER SCALE", () => Percent(GameSettings.RenderScale), d => Quality(() =>
                 GameSettings.RenderScale = Mathf.Clamp(Mathf.Round((GameSettings.RenderScale + d * 0.05f) * 20f) / 20f, 0.5f, 1f)));
-            Add("ANTI-ALIASING", () => AaNames[Mathf.Clamp(GameSettings.AntiAliasing, 0, 3)],
+            Add("ANTI-ALIASING", () => AaNames[Mathf.Clamp(GameSettings.AntiAliasing, 0, AaNames.Length - 1)],
                 d => Quality(() => GameSettings.AntiAliasing = Wrap(GameSettings.AntiAliasing + d, AaNames.Length)));
-            Add("SHADOWS", () => ShadowNames[Mathf.Clamp(GameSettings.Shadows, 0, 2)],
+            Add("SHADOWS", () => ShadowNames[Mathf.Clamp(GameSettings.Shadows, 0, ShadowNames.Length - 1)],
                 d => Quality(() => GameSettings.Shadows = Wrap(GameSettings.Shadows + d, ShadowNames.Length)));
             Add("BLOOM", () => OnOff(GameSettings.Bloom), _ => Quality(() => GameSettings.Bloom = !GameSettings.Bloom));
             Add("WEATHER", () => OnOff(GameSettings.Weather), _ => Quality(() => GameSettings.Weather = !GameSettings.Weather));
