@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MIBENIX.Race;
+using MIBENIX.Vehicle;
 using UnityEngine;
 
 namespace MIBENIX.Powerups
@@ -26,7 +27,7 @@ namespace MIBENIX.Powerups
             _circuit = circuit; _route = circuit.Main; _index = index;
             _lane = lane;
             // km/h to m/s.
-            _speed = speedKph / 3.6f;
+            _speed = speedKph / VehicleConfig.MsToKph;
             _weavePhase = Random.value * 10f;
             _targets.AddRange(targets);
             _rb = GetComponent<Rigidbody>();
